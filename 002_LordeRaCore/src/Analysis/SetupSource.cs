@@ -1,0 +1,6 @@
+/*
+ * Three origins for a setup value; Recorded is the default.
+ */
+namespace LordeRa.Core.Analysis;
+
+public enum SetupSource { Recorded, Entered, CarriedForward }
