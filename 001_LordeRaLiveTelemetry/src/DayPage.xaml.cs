@@ -487,7 +487,7 @@ public partial class DayPage : UserControl
 
             int filled = 0;
             // Each filled run's note also carries what was last noted for the same car.
-            foreach (var p in plan.Where(p => p.Outcome == DayFillOutcome.Filled))
+            foreach (var p in plan.Where(p => p.Outcome == DayFillOutcome.Fill))
             {
                 var run = p.Run;
                 // LastValues gives what was last noted for the same car, which goes into the new
@@ -539,12 +539,12 @@ public partial class DayPage : UserControl
             lines.Add("Matched by where they fall in the day rather than by the clock, because the times in LordeRa were some way off - worth a quick look: " +
                       string.Join(", ", by_order.Select(p => $"{p.Run.RecordedAt:HH:mm} = {p.Match!.Session.SessionName}")) + ".");
 
-        if (plan.Count(p => p.Outcome == DayFillOutcome.AlreadySet) is var set && set > 0)
-            lines.Add($"Already linked, left as they were: {times(plan.Where(p => p.Outcome == DayFillOutcome.AlreadySet))}.");
-        if (plan.Count(p => p.Outcome == DayFillOutcome.HasNotes) is var written && written > 0)
-            lines.Add($"Have notes you wrote, so not touched: {times(plan.Where(p => p.Outcome == DayFillOutcome.HasNotes))}. Open one and use Notes > Fill from LordeRa if you want LordeRa's instead.");
-        if (plan.Count(p => p.Outcome == DayFillOutcome.Ambiguous) is var amb && amb > 0)
-            lines.Add($"Not sure which session these were: {times(plan.Where(p => p.Outcome == DayFillOutcome.Ambiguous))}. Open each and pick it under Notes > Fill from LordeRa - the likely ones are listed first.");
+        if (plan.Count(p => p.Outcome == DayFillOutcome.AlreadyLinked) is var set && set > 0)
+            lines.Add($"Already linked, left as they were: {times(plan.Where(p => p.Outcome == DayFillOutcome.AlreadyLinked))}.");
+        if (plan.Count(p => p.Outcome == DayFillOutcome.OwnNotes) is var written && written > 0)
+            lines.Add($"Have notes you wrote, so not touched: {times(plan.Where(p => p.Outcome == DayFillOutcome.OwnNotes))}. Open one and use Notes > Fill from LordeRa if you want LordeRa's instead.");
+        if (plan.Count(p => p.Outcome == DayFillOutcome.Unsure) is var amb && amb > 0)
+            lines.Add($"Not sure which session these were: {times(plan.Where(p => p.Outcome == DayFillOutcome.Unsure))}. Open each and pick it under Notes > Fill from LordeRa - the likely ones are listed first.");
         if (plan.Count(p => p.Outcome == DayFillOutcome.NoMatch) is var none && none > 0)
             lines.Add($"Nothing in LordeRa near these: {times(plan.Where(p => p.Outcome == DayFillOutcome.NoMatch))}. If they were logged, check the session times in the app; Notes > Show every session lets you pick by hand.");
 

@@ -127,11 +127,11 @@ public static class ClockOffsets
     public static ClockFinding? Detect(IReadOnlyList<LoadedSession> sessions)
     {
         // One entry per driver, with names trimmed and compared case-insensitively, built only
-        // from sessions that loaded and have laps; StartedAt is read as set on those. FromGps
+        // from sessions that have a start time and laps. FromGps
         // needs every one of that driver's sessions to be GPS-timed, and a driver with fewer than
         // three runs is dropped.
         var days = sessions
-            .Where(s => s.IsSuccess && s.Laps.Count > 0)
+            .Where(s => s.StartedAt is not null && s.Laps.Count > 0)
             .GroupBy(s => s.Driver.Trim(), StringComparer.OrdinalIgnoreCase)
             .Select(g => (Driver: g.Key, Times: g.Select(s => s.StartedAt!.Value).OrderBy(t => t).ToList(),
                           FromGps: g.All(s => s.StartedAtFromGps)))

@@ -6,6 +6,7 @@ using LordeRa.Core.Telemetry;
 
 namespace LordeRa.Core.Analysis;
 
+/// <summary>One run that still needs a LordeRa link, in racer terms.</summary>
 public sealed record DayFillRun(
     string FileName,
     DateTime? RecordedAt,
@@ -15,6 +16,9 @@ public sealed record DayFillRun(
     string? Driver,
     TracksideNote? Existing);
 
+/// <summary>
+/// Match is set only when Outcome is Fill; ByOrder is true only for fills made by FillByOrder.
+/// </summary>
 public sealed record DayFillResult(
     DayFillRun Run,
     DayFillOutcome Outcome,

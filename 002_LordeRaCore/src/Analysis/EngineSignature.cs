@@ -7,4 +7,4 @@ namespace LordeRa.Core.Analysis;
 /// else untouched) and then run at normal power.
 /// </summary>
 public sealed record EngineSignature(double TopSpeedKmh, double? PeakRpm, double? RevvedOutSeconds,
-    double? RevsPerKmh, double? LowestRpm, IReadOnlyList<(int FromKmh, int ToKmh, double GainRpmPerSec)> Pull);
+    double? RevsPerKmh, double? LowestRpm, IReadOnlyList<(int From, int To, double Pull)> Pull);

@@ -58,7 +58,7 @@ public static class HomeSummaryBuilder
 		var recordings = new List<(string Path, DateTime At, string Track, string Horn, SessionSource Source)>();
 		foreach (var file in files)
 		{
-			var source = SessionFiles.IsMyChron(file.FullName) ? SessionSource.MyChron : SessionSource.Recorder;
+			var source = SessionFiles.IsMyChron(file.FullName) ? SessionSource.MyChron : SessionSource.IRacing;
 			var started = SessionFiles.StartedAt(file.FullName);
 			// Falls back to the file's last write time when no start stamp can be read, so every
 			// file still gets a time to sort and group by.

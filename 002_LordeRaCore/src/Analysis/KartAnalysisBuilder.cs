@@ -36,6 +36,9 @@ public static class KartAnalysisBuilder
     // with a lap time within 2% of the best.
     private const double FlyingLapMargin = 1.02;
 
+    /// <summary>A lap shorter than this is a pass through the timing line, not a lap.</summary>
+    public const float MinLapSeconds = 10f;
+
     // A strong negative link between slowest-point speed and time through the segment is the
     // over-braking story: a lap that carried more speed went through quicker.
     private const double StrongLink = -0.5;
@@ -476,6 +479,8 @@ public static class KartAnalysisBuilder
         int mid = sorted.Count / 2;
         return sorted.Count % 2 == 1 ? sorted[mid] : (sorted[mid - 1] + sorted[mid]) / 2;
     }
+
+    internal static double Median(IEnumerable<float> values) => Median(values.Select(v => (double)v));
 
     /// <summary>
     /// Pearson correlation of paired values, from -1 to +1. It returns null when either list has no

@@ -12,44 +12,6 @@ using System.Linq;
 
 namespace LordeRa.Core.Analysis;
 
-/// <summary>One run that still needs a LordeRa link, in racer terms.</summary>
-public sealed record DayFillRun(
-    string Track,
-    string Car,
-    DateTime? RecordedAt,
-    string? Driver,
-    double? BestLapSeconds,
-    SessionRecord? Existing);
-
-/// <summary>What the batch concluded about a run, in plain English.</summary>
-public enum DayFillOutcome
-{
-    /// <summary>One confident LordeRa session — ready to file.</summary>
-    Fill = 0,
-
-    /// <summary>No honest guess. The best few are offered by hand.</summary>
-    Unsure = 3,
-
-    /// <summary>Nothing in LordeRa looks like this run.</summary>
-    NoMatch = 4,
-
-    /// <summary>Already linked, so it is left alone.</summary>
-    AlreadyLinked = 1,
-
-    /// <summary>The racer wrote their own notes. Never overwritten.</summary>
-    OwnNotes = 2
-}
-
-/// <summary>
-/// Match is set only when Outcome is Fill; BySequence is true only for fills made by FillByOrder.
-/// </summary>
-public sealed record DayFillResult(
-    DayFillRun Run,
-    DayFillOutcome Outcome,
-    LordeRaCandidate? Match,
-    IReadOnlyList<LordeRaCandidate> Candidates,
-    bool BySequence);
-
 /// <summary>
 /// Some trackside software only exports your <i>best</i> lap per session, so
 /// two back-to-back sessions look identical and clock- or lap-based matching
@@ -317,7 +279,7 @@ public static class LordeRaDayFill
         return new TracksideNote(
             fromSystem.Changes,
             fromSystem.Feel,
-            UpdatedAtUtc: nowUtc,
+            UpdatedUtc: nowUtc,
             run.Car,
             run.Track,
             run.RecordedAt,
@@ -326,7 +288,7 @@ public static class LordeRaDayFill
             Driver: run.Driver,
             LordeRaSessionId: match.Session.SyncId,
             LordeRaEventId: match.Event?.SyncId,
-            SystemNotesDrawnAtUtc: nowUtc);
+            LinkedAtUtc: nowUtc);
     }
 
     /// <summary>

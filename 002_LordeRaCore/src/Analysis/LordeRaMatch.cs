@@ -327,7 +327,7 @@ public static class LordeRaMatch
 
         return new TracksideNote(setupText, feelText, DateTime.UtcNow)
         {
-            Sheet = sheet,
+            Setup = sheet,
         };
     }
 

@@ -59,11 +59,9 @@ public static class OptimalLapBuilder
                 var sliceBase = corner.StartPct <= 0f ? 0f : slice[0].ElapsedSeconds;
                 foreach (var s in slice)
                 {
-                    var copy = s;
                     // Example: best times of 12.3 s and 8.1 s put the second section's first
                     // sample at 12.3 s and make the total 20.4 s.
-                    copy.ElapsedSeconds = totalSeconds + (s.ElapsedSeconds - sliceBase);
-                    stitched.Samples.Add(copy);
+                    stitched.Samples.Add(s with { ElapsedSeconds = totalSeconds + (s.ElapsedSeconds - sliceBase) });
                 }
             }
             // The clock advances by the section's measured time, not by the span of the copied

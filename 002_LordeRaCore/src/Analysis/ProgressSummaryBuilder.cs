@@ -210,7 +210,7 @@ public static class ProgressSummaryBuilder
                 Number: latestSegment.Number,
                 FirstBestSeconds: firstSegment.BestSeconds,
                 LatestBestSeconds: latestSegment.BestSeconds,
-                FasterInAnySessionSeconds: fastestEver,
+                BestEverSeconds: fastestEver,
                 ChangeSeconds: firstSegment.BestSeconds - latestSegment.BestSeconds,
                 MinSpeedChangeKmh: latestSegment.BestMinSpeedKmh - firstSegment.BestMinSpeedKmh));
         }

@@ -121,4 +121,7 @@ public static partial class QuickFeel
         // Null means no line in the notes matched any generated sentence.
         return null;
     }
+
+    /// <summary>A line this class wrote, for any feeling and any segment up to the count.</summary>
+    private static bool IsOurs(string line, int segmentCount) => Read(line, segmentCount) is not null;
 }

@@ -5,4 +5,4 @@ namespace LordeRa.Core.Analysis;
 /// kept beside the text instead of being collapsed into it, so a UI that renders
 /// the phases apart can still tell them apart.
 /// </summary>
-public readonly record struct ReportProgress(ReportPhase Phase, string TextDelta);
+public readonly record struct ReportProgress(ReportPhase Phase, string TextDelta = "");

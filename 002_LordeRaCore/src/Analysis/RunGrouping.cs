@@ -85,6 +85,10 @@ public static partial class RunGrouping
             .ToList();
     }
 
+    /// <summary>Numbers the runs from 1 in the order they are handed over.</summary>
+    private static TrackRun RunOf(Grouping group, int index) =>
+        new(index + 1, group.Sessions, group.StartedAt, "", FromLordeRa: group.LordeRaId is not null);
+
     private sealed class Grouping
     {
         /// <summary>

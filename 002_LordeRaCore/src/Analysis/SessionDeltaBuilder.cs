@@ -30,8 +30,8 @@ public static class SessionDeltaBuilder
         DateTime? previousWhen,
         TracksideNote? previousNote)
     {
-        List<LapTrace> currentTimed = current.Laps.Where(l => l.Timed && l.LapTimeSeconds is > 0).ToList();
-        List<LapTrace> previousTimed = previous.Laps.Where(l => l.Timed && l.LapTimeSeconds is > 0).ToList();
+        List<LapTrace> currentTimed = current.Laps.Where(l => l.IsComplete && l.LapTimeSeconds is > 0).ToList();
+        List<LapTrace> previousTimed = previous.Laps.Where(l => l.IsComplete && l.LapTimeSeconds is > 0).ToList();
         // The helpers below read the first sorted time and take MinBy over these lists, so an
         // empty side returns null instead of a half-filled delta.
         if (currentTimed.Count == 0 || previousTimed.Count == 0)

@@ -60,11 +60,11 @@ public static class SessionOverviewBuilder
         float? optimalAverage = optimal.Count == 3 ? optimal.Average() : null;
 
         var pace = new PaceOverview(
-            Laps: timed.Count,
-            BestLapSeconds: summary.BestLapSeconds,
-            OptimalAverageSeconds: optimalAverage,
-            TypicalLapSeconds: summary.TypicalLapSeconds,
-            OptimalLapSeconds: summary.OptimalLapSeconds);
+            TimedLaps: timed.Count,
+            BestSeconds: summary.BestLapSeconds,
+            BestThreeSeconds: optimalAverage,
+            TypicalSeconds: summary.TypicalLapSeconds,
+            OptimalSeconds: summary.OptimalLapSeconds);
 
         // Pedals count as measured for every source except MyChron.
         bool measured = session.Source != SessionSource.MyChron;

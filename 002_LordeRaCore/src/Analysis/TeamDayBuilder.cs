@@ -47,7 +47,7 @@ public static class TeamDayBuilder
         // Resolve the corners once for the whole day, off the single fastest completed lap of
         // the day, so every driver's table uses the same segments.
         var referenceLap = all
-            .SelectMany(s => s.Laps.Where(l => l.CompletedLap)).MinBy(l => l.LapTimeSeconds);
+            .SelectMany(s => s.Laps.Where(l => l.IsComplete)).MinBy(l => l.LapTimeSeconds);
         var segmentsOfDay = TrackSegments.SegmentsFor(all[0].Stats.TrackName, referenceLap);
 
         if (kart)
@@ -84,7 +84,7 @@ public static class TeamDayBuilder
             {
                 // The summary below takes flying[0] as the best lap and the first three as the
                 // best three, so it uses Flying's laps in the order returned.
-                var flying = KartAnalysisBuilder.Flying(s.Laps.Where(l => l.CompletedLap));
+                var flying = KartAnalysisBuilder.Flying(s.Laps.Where(l => l.IsComplete));
                 sessionBests.AddRange(flying);
 
                 var driverNote = TracksideNotes.Load(s.FileName);
@@ -175,7 +175,7 @@ public static class TeamDayBuilder
                     // the test counts sessions. Null results and sessions with fewer than six laps
                     // through the segment are dropped.
                     var carried = d.Sessions.Select(s => KartAnalysisBuilder.CarryingSpeedIn(
-                        KartAnalysisBuilder.Flying(s.Laps.Where(l => l.CompletedLap)), segment))
+                        KartAnalysisBuilder.Flying(s.Laps.Where(l => l.IsComplete)), segment))
                         .OfType<CarryingSpeed>().Where(c => c.Laps >= 6).ToList();
                     int faulted = carried.Count(c => c.MoreSpeedWasQuicker);
                     // The fault rule applies here. With three qualifying sessions and two faulted,
@@ -258,7 +258,7 @@ public static class TeamDayBuilder
             foreach (var s in run.Sessions)
             {
                 string driver = driverName.TryGetValue(s, out var n) ? n : s.Driver is { Length: > 0 } d ? d.Trim() : s.FileName;
-                var flying = KartAnalysisBuilder.Flying(s.Laps.Where(l => l.CompletedLap));
+                var flying = KartAnalysisBuilder.Flying(s.Laps.Where(l => l.IsComplete));
                 rows.Add(flying.Count == 0
                     ? (driver, null, null, null)
                     : (driver,

@@ -1,5 +1,4 @@
 using LordeRa.Core;
-using LordeRa.Core.Coaching;
 using LordeRa.Core.Telemetry;
 
 namespace LordeRa.Core.Analysis;

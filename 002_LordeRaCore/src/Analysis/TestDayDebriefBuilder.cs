@@ -218,7 +218,7 @@ public static class TestDayDebriefBuilder
                 var eng = KartAnalysisBuilder.Engine(flyingBySession[i]);
                 if (eng is null) continue;
                 // Bands with Hi of zero or below are dropped. The rest print as "lo-hi:g".
-                string bands = string.Join(" ", eng.Pull.Where(p => p.Hi > 0).Select(p => $"{p.Lo}-{p.Hi}:{p.G:0.000}"));
+                string bands = string.Join(" ", eng.Pull.Where(p => p.To > 0).Select(p => $"{p.From}-{p.To}:{p.Pull:0.000}"));
                 // The straight clause is omitted when no lap had enough samples for Straight.
                 string straight = Straight(flyingBySession[i]) is (double lo, double hi) s ? $", onto the straight {lo:0.0} km/h, gained {hi - lo:0.0}" : "";
                 string motor = MotorOrCarb(sheets[i], written[i]) is { } mc ? ", motor/carb: " + mc : "";

@@ -36,9 +36,9 @@ public static class TracksideNotes
     }
 
     /// <summary>Every set of notes, newest first, for a simple list in the app.</summary>
-    public static IReadOnlyList<(string Session, TracksideNote Note)> All()
+    public static IReadOnlyList<(string FileName, TracksideNote Note)> All()
     {
-        var all = new List<(string, TracksideNote)>();
+        var all = new List<(string FileName, TracksideNote Note)>();
         // If enumeration fails partway, the notes gathered so far are still returned and sorted.
         try
         {

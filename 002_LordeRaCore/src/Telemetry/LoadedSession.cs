@@ -26,7 +26,7 @@ public sealed record LoadedSession(
     string? Driver = null,
     DateTime? StartedAt = null,
     TimingLine? TimingLine = null,
-    (float Inlet, float Outlet)? WaterTempC = null,
+    (float Min, float Max)? WaterTempC = null,
     IReadOnlyList<LoggerChannel>? LoggerChannels = null,
     bool StartedAtFromGps = false)
 {

@@ -6,8 +6,8 @@ namespace LordeRa.Core.Telemetry;
 /// <remarks>
 /// <para>
 /// The first fifteen channels are the common-sensor set. The remaining channels
-/// are the motion sensors (heave, roll, pitch, wheel speed): they are each a
-/// single aggregate value, are often absent from a session, and carry detail
+/// are the suspension sensors (ride heights, travel and shock speed): they are
+/// often absent from a session, and carry detail
 /// that belongs on a deeper view than the common list. So they are held back
 /// from that list here, in one place.
 /// </para>
@@ -15,9 +15,9 @@ namespace LordeRa.Core.Telemetry;
 public static class TelemetryChannels
 {
     /// <summary>
-    /// True for a motion-sensor channel, which is held out of the common
+    /// True for a suspension channel, which is held out of the common
     /// analysis-tab channel list.
     /// </summary>
     public static bool IsSuspension(this TelemetryChannel channel) =>
-        channel >= TelemetryChannel.Heave;
+        channel >= TelemetryChannel.FrontRideHeight;
 }

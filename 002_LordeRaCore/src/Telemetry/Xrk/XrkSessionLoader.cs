@@ -74,6 +74,53 @@ public static partial class XrkSessionLoader
         Task.Run(() => Load(filePath, timingLine), cancellationToken);
 
     /// <summary>
+    /// Reads the file and rebuilds a lap between each two crossings of the timing line: the one
+    /// supplied, else the one the logger's own lap marks put it at, which the crossings must then
+    /// agree with. Throws <see cref="XrkFormatException"/> when the file cannot be read or no lap
+    /// can be rebuilt from it.
+    /// </summary>
+    private static LoadedSession Load(string filePath, TimingLine? timingLine)
+    {
+        var file = XrkFile.Read(filePath);
+        var track = new GpsTrack(file);
+        var marks = file.LapMarks.Select(m => m.StampMs).ToList();
+        if (timingLine is null && marks.Count == 0) throw new XrkFormatException(
+            "This recording has no lap marks, so there is no timing line to time the laps against.");
+
+        var gate = timingLine is null ? track.GateFrom(marks) : track.GateAt(timingLine);
+        var crossings = track.Crossings(gate);
+        if (timingLine is null) CheckAgainstLogger(crossings, marks, track, gate);
+
+        var laps = new List<LapTrace>();
+        for (var i = 1; i < crossings.Count; i++)
+            if (track.BuildLap(i, crossings[i - 1], crossings[i]) is { } lap) laps.Add(lap);
+        laps = DropPartialLaps(laps).Select((lap, i) => Renumber(lap, i + 1)).ToList();
+        if (laps.Count == 0) throw new XrkFormatException(
+            "No complete lap could be rebuilt from this recording.");
+
+        var header = file.Header;
+        return new LoadedSession(
+            Path.GetFileName(filePath),
+            laps,
+            new SessionStats(header.Vehicle, header.Track, null, null, laps.Count,
+                laps.Min(l => l.LapTimeSeconds), null, null),
+            CarSetupYaml: "",
+            Channels: Channels,
+            Source: SessionSource.MyChron,
+            Driver: header.Racer,
+            StartedAt: header.StartedAtUtc?.ToLocalTime() ?? header.StartedAt,
+            TimingLine: track.LineOf(gate),
+            WaterTempC: WaterRange(file),
+            LoggerChannels: file.AllChannels
+                .Where(c => !IsLoggerInternal(c.Name))
+                .Select(c => new LoggerChannel(c.Name, c.Fitted, c.Decoded,
+                    c.Samples.Count > 0 ? c.Samples.Min(x => x.Value) : null,
+                    c.Samples.Count > 0 ? c.Samples.Max(x => x.Value) : null))
+                .ToList(),
+            StartedAtFromGps: header.StartedAtUtc is not null);
+    }
+
+    /// <summary>
     /// The range of the water temperature channel, or null when it is missing
     /// or more than one sample in fifty lies outside 0–150.
     /// </summary>
@@ -280,7 +327,7 @@ public static partial class XrkSessionLoader
             // The RPM channel is optional. An empty array makes RpmAt return 0, and timestamps are
             // turned from milliseconds into seconds.
             _rpm = file.Channels.TryGetValue("RPM", out var rpm)
-                ? rpm.Select(s => (s.Timestamp / 1000.0, (double)s.Value)).ToArray()
+                ? rpm.Select(s => (s.TimeMs / 1000.0, (double)s.Value)).ToArray()
                 : Array.Empty<(double, double)>();
         }
 
