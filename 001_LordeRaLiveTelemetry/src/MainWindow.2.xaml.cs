@@ -713,8 +713,6 @@ public partial class MainWindow : Window
 
     // --- Channel toggles, reused for session review.
 
-    private bool _applyingChannels;
-
     /// <summary>
     /// Makes each toggle available only where the loaded session actually recorded that
     /// channel, and deselects the rest.

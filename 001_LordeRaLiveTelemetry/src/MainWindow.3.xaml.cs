@@ -20,7 +20,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using IrsdkSharper.Enums;
-using IrsdkSharper.Objects;
 using LiveChartsCore.SkiaSharpView.WPF;
 using LordeRa.Core;
 using LordeRa.Core.Analysis;
@@ -43,6 +42,7 @@ namespace LordeRa.LiveTelemetry
             /// </summary>
             SessionReview,
             SetupDoctor,
+            LiveAnalysis,
         }
 
         // ── Report window ────────────────────────────────────────────────────

@@ -225,12 +225,6 @@ namespace LordeRa.LiveTelemetry
             }
         }
 
-        private enum ViewMode
-        {
-            Live,
-            SessionReview
-        }
-
         private enum ShellView
         {
             Sessions,

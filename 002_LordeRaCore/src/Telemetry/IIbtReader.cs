@@ -13,7 +13,7 @@ namespace LordeRa.Core.Telemetry
         /// <summary>
         /// The cancellation token is optional and defaults to none.
         /// </summary>
-        Task<LoadedSession> LoadSessionAsync(string path, CancellationToken cancellationToken = default);
+        Task<LoadedSession?> LoadSessionAsync(string path, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Reads only the car and track names from the header, without the full value scan
