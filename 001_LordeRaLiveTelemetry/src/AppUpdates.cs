@@ -5,6 +5,7 @@
  */
 using System.Reflection;
 using Velopack;
+using Velopack.Locators;
 
 namespace LordeRa.LiveTelemetry;
 

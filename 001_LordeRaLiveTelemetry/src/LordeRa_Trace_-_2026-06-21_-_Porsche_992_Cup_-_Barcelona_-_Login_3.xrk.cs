@@ -184,7 +184,7 @@ public partial class MainWindow : Window
             _dayTitle = t;
             if (_shellView == ShellView.Day) SetTitle(t.Title, t.Subtitle);
         };
-        SetupBookPageView.TitleChanged += (_, t) => SetTitle(t.Title, t.Subtitle);
+        SetupBookPageView.TitleChanged += (_, t) => SetTitle(t.Title, t.Status ?? "");
         ReportsPageView.TitleChanged += (_, t) => SetTitle(t.Title, t.Subtitle);
         DayPageView.RunsShown += OnDayRunsShown;
         SessionsPageView.SessionArrived += OnSessionArrived;
@@ -278,16 +278,16 @@ public partial class MainWindow : Window
             await TeamSessionFlow.RunAsync(this, paths);
             return;
         }
-        if (_arena is { } arena) ApplyArena(arena, record: false);
+        if (_arena is { } arena) ApplyArena(arena, remember: false);
         SessionsPageView.Refresh();
         // Default to the Sessions library; --load-ibt skips it so the named
         // file gets loaded cleanly.
         var loadIbtIndex = Array.IndexOf(args, "--load-ibt");
-        await RefreshDaysAsync();
+        await LoadHomeAsync();
         // The Sessions library opens only in review posture and only when no --load-ibt file is
         // named, so a named file is not shown over the library.
-        if (loadIbtIndex < 0 && !_liveEnabled) await OpenSessionsAsync(reload: true);
-        CheckForUpdatesAsync();
+        if (loadIbtIndex < 0 && !_liveEnabled) await OpenSessionsAsync(followLatest: true);
+        _ = CheckForUpdatesAsync(askedFor: false);
         if (loadIbtIndex >= 0 && loadIbtIndex + 1 < args.Length)
         {
             await LoadSessionFromFileAsync(args[loadIbtIndex + 1]);
@@ -296,11 +296,11 @@ public partial class MainWindow : Window
             // save the loaded session's optimal lap as a target file, load a
             // target file back, open the corner analysis or driver report.
             var compareIndex = Array.IndexOf(args, "--compare-ibt");
-            // Each comparison path is loaded in turn, one await at a time, with standalone set to
+            // Each comparison path is loaded in turn, one await at a time, with confirmTrackMismatch set to
             // false.
             if (compareIndex >= 0)
                 foreach (var path in args.Skip(compareIndex + 1).TakeWhile(a => !a.StartsWith("--", StringComparison.Ordinal)))
-                    await LoadComparisonSessionAsync(path, standalone: false);
+                    await LoadComparisonSessionAsync(path, confirmTrackMismatch: false);
 
             var saveIndex = Array.IndexOf(args, "--save-target");
             // Requires a loaded session and a target lap; if either is missing, or the optimal-lap
@@ -320,10 +320,10 @@ public partial class MainWindow : Window
                 }
             }
 
-            // The target file is loaded with persist set to false.
+            // The target file is loaded with confirmTrackMismatch set to false.
             var loadIndex_ = Array.IndexOf(args, "--load-target");
             if (loadIndex_ >= 0 && loadIndex_ + 1 < args.Length)
-                LoadTargetFromFile(args[loadIndex_ + 1], persist: false);
+                LoadTargetFromFile(args[loadIndex_ + 1], confirmTrackMismatch: false);
 
             // These run last, after the session, comparisons and target are in place.
             if (args.Contains("--open-corners"))
@@ -413,9 +413,9 @@ public partial class MainWindow : Window
     {
         var laps = VisibleSessionLaps();
         var target = TargetSessionLap();
-        // The reference is the fastest lap marked valid among the visible laps, so invalid laps
+        // The reference is the fastest lap that is complete among the visible laps, so invalid laps
         // can be quicker without becoming the reference.
-        var reference = laps.Where(l => l.IsValid).MinBy(l => l.LapTimeSeconds);
+        var reference = laps.Where(l => l.IsComplete).MinBy(l => l.LapTimeSeconds);
         // No optimal overlay is built when no target lap is chosen.
         var optimal = target is null ? null
             : OptimalLapBuilder.Build(target, laps, _loadedSession?.Stats.TrackName);
@@ -512,9 +512,9 @@ public partial class MainWindow : Window
         if (folder is not null) picker.InitialDirectory = folder;
         picker.Multiselect = true;
         if (picker.ShowDialog(this) != true) return;
-        // Each selected file is loaded in turn with standalone set to true, unlike the
+        // Each selected file is loaded in turn with confirmTrackMismatch set to true, unlike the
         // command-line path, which passes false.
         foreach (var path in picker.FileNames)
-            await LoadComparisonSessionAsync(path, standalone: true);
+            await LoadComparisonSessionAsync(path, confirmTrackMismatch: true);
     }
 }

@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         {
             case ShellView.Sessions:
                 ViewTitle.Text = "Find a session";
-                ViewSubtitle.Text = _arena == Arena.Track
+                ViewSubtitle.Text = _arena == Arena.Real
                     ? "Every recording from a real track in the folders being watched"
                     : "Every simulator session in the folders being watched";
                 break;
@@ -150,17 +150,17 @@ public partial class MainWindow : Window
     {
         // The refreshes run only when the dialog reports a change; the same pattern holds for
         // tracks and vehicles below.
-        if (FoldersDialog.Show(this)) { SessionsPageView.Refresh(); RefreshDaysAsync(); }
+        if (FoldersDialog.Show(this)) { SessionsPageView.Refresh(); LoadHomeAsync(); }
     }
 
     private void OnRailTracksClick(object sender, RoutedEventArgs e)
     {
-        if (TracksDialog.Show(this)) { SessionsPageView.Refresh(); RefreshDaysAsync(); }
+        if (TracksDialog.Show(this)) { SessionsPageView.Refresh(); LoadHomeAsync(); }
     }
 
     private void OnRailVehiclesClick(object sender, RoutedEventArgs e)
     {
-        if (VehiclesDialog.Show(this)) { SessionsPageView.Refresh(); RefreshDaysAsync(); }
+        if (VehiclesDialog.Show(this)) { SessionsPageView.Refresh(); LoadHomeAsync(); }
     }
     private void OnRailChartsClick(object sender, RoutedEventArgs e) => ShowCharts();
     private void OnRailDayClick(object sender, RoutedEventArgs e) => OpenDayForLoadedSession();
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
 
     /// <summary>Something else wrote into the session folders, and the days should say so
     /// rather than waiting for their next refresh.</summary>
-    internal void SessionsChanged() => RefreshDaysAsync();
+    internal void SessionsChanged() => LoadHomeAsync();
 
     /// <summary>
     /// The day's timeline of whatever is currently open.
@@ -661,6 +661,9 @@ public partial class MainWindow : Window
         else ShowCharts();
     }
 
+    /// <summary>Ticking a lap on or off changes what the charts overlay, so the view redraws.</summary>
+    private void OnSessionLapVisibilityChanged(object? sender, bool isVisible) => RefreshSessionView();
+
     /// <summary>Only one lap is the target at a time, so making a lap the target takes it
     /// away from every other lap.</summary>
     private void OnSessionLapTargetChanged(object? sender, bool isTarget)
@@ -706,7 +709,7 @@ public partial class MainWindow : Window
         TileFuel.Text = stats.AvgFuelPerLapL is { } fuel ? $"{fuel:F2} L/lap" : "--";
         TileBias.Text = stats.BrakeBiasPct is { } bias ? $"{bias:F2}%" : "--";
         // Reads _loadedSession, so the session field must be set before the tiles are populated.
-        var isKart = _loadedSession?.Source is SessionSource.KartFlash;
+        var isKart = _loadedSession?.Source is SessionSource.MyChron;
         TileFuelCard.Visibility = isKart ? Visibility.Collapsed : Visibility.Visible;
         TileBiasCard.Visibility = isKart ? Visibility.Collapsed : Visibility.Visible;
     }
@@ -727,7 +730,7 @@ public partial class MainWindow : Window
         try
         {
             var sourceChanged = _channelsSetFor != session.Source;
-            var defaults = session.Source == SessionSource.KartFlash
+            var defaults = session.Source == SessionSource.MyChron
                 ? DefaultKartChannels
                 : DefaultReviewChannels;
 
@@ -773,7 +776,7 @@ public partial class MainWindow : Window
             : Visibility.Collapsed;
         // Only kart recordings hide the setup button; with no session loaded the button stays
         // visible.
-        SetupButton.Visibility = _loadedSession?.Source == SessionSource.KartFlash
+        SetupButton.Visibility = _loadedSession?.Source == SessionSource.MyChron
             ? Visibility.Collapsed
             : Visibility.Visible;
         DampersButton.Visibility = _loadedSession?.HasSuspension == true ? Visibility.Visible : Visibility.Collapsed;

@@ -176,8 +176,8 @@ namespace LordeRa.LiveTelemetry
                 .Select(c => c.Info).ToList();
             // The window receives a builder delegate instead of a finished document, so the layout
             // is built whenever the window invokes it.
-            var window = new PrintableReportWindow(() => Analysis.ReportDocumentBuilder.BuildPrintable(
-                session, laps, target, corners, saved.ReportText, ConversationText(saved), channels));
+            var window = new PrintableReportWindow(() => Analysis.PrintableReportBuilder.Build(
+                session, target, corners, laps, channels, saved.ReportText, saved.GeneratedAtUtc.ToLocalTime(), saved.Conversation));
             window.Owner = this;
             window.Show();
         }
@@ -320,16 +320,16 @@ namespace LordeRa.LiveTelemetry
             {
                 ApplySessionStyling(row, visible, target, bestLap, optimal);
             }
-            DeltaRow.ShowSessionDeltas(visible, target, TraceFor);
+            DeltaRow.ShowSessionDeltas(visible, target, NoteColourFor);
             // The map falls back from the target to the fastest lap to the first ticked lap, and
             // is cleared when nothing is ticked.
             UpdateSessionMap(target ?? bestLap ?? visible.FirstOrDefault());
 
             TileOptimal.Text = optimal == null ? "--" : LapTimeFormatter.Format(optimal.Seconds);
-            // Each comparison adds "Lap N" after " vs ", so two comparisons give one " vs "
+            // Each comparison adds its label after " vs ", so two comparisons give one " vs "
             // followed by two comma-separated labels.
             string vs = _comparisons.Count == 0 ? ""
-                : "   vs   " + string.Join(",  ", _comparisons.Select(c => $"Lap {c.Lap.LapNumber}"));
+                : "   vs   " + string.Join(",  ", _comparisons.Select(c => c.Label));
             ReferenceStatus.Text = target == null
                 ? "No target lap selected" + vs
                 : "Target: " + DescribeLap(target) + vs;

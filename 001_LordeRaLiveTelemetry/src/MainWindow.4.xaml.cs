@@ -53,9 +53,9 @@ public partial class MainWindow : Window
     private static readonly TelemetryChannel[] DefaultKartChannels =
     {
         TelemetryChannel.Throttle,
-        TelemetryChannel.EngineRpm,
+        TelemetryChannel.Rpm,
         TelemetryChannel.SteeringAngle,
-        TelemetryChannel.Steering
+        TelemetryChannel.SteeringAngle
     };
 
     /// <summary>

@@ -130,7 +130,7 @@ namespace LordeRa.LiveTelemetry
                         return;
                     }
 
-                    streamed.Append(p.Text);
+                    streamed.Append(p.TextDelta);
 
                     if ((DateTime.UtcNow - lastRender).TotalSeconds >= 0.25)
                     {
@@ -164,8 +164,8 @@ namespace LordeRa.LiveTelemetry
 
                     // Reached, if most of what was looked at managed it - one late apex on a long complex is not a lost
                     // drill, so this is a majority rather than every lap.
-                    frozen.Achieved = drill is not null && drill.LapsTotal > 0
-                        && drill.LapsMet * 2 >= drill.LapsTotal;
+                    frozen = frozen with { Achieved = drill is not null && drill.LapsTotal > 0
+                        && drill.LapsMet * 2 >= drill.LapsTotal };
                     // Worked numbers: 3 of 5 laps met gives 6 >= 5, so reached; 2 of 5 gives 4 >=
                     // 5, so not; no drill or zero laps leaves it false.
                     Drills.Save(trackKey, frozen);
@@ -201,14 +201,14 @@ namespace LordeRa.LiveTelemetry
                 {
                     // This first load, with no arena, only finds the latest day; with no sessions
                     // at all the arena falls back to Sim.
-                    HomeSummary first = await Task.Run(() => HomeSummary.Load(settings, null));
-                    ApplyArena(first.Latest?.Kind.Arena ?? Arena.Sim, false);
+                    HomeSummary first = await Task.Run(() => HomeSummaryBuilder.Build(settings.LastSeenUtc));
+                    ApplyArena(first.Latest?.Kind.Arena ?? Arena.Simulator, false);
                 }
 
                 // Copied to a local so the pool thread gets the value as it is now rather than
                 // reading the field.
                 Arena? arena = _arena;
-                HomeSummary summary = await Task.Run(() => HomeSummary.Load(settings, arena));
+                HomeSummary summary = await Task.Run(() => HomeSummaryBuilder.Build(settings.LastSeenUtc, null, arena));
 
                 _homeLatest = summary.Latest;
                 // A null day list becomes empty, so FillDayPicker always gets a collection.

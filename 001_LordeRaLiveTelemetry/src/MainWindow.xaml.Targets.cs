@@ -237,7 +237,7 @@ public partial class MainWindow
         var lines = CornerAnalysisBuilder.BuildTableLines(lap, comparisons, _loadedSession?.Stats.TrackName);
         var segments = TrackSegments.SegmentsFor(_loadedSession?.Stats.TrackName, lap);
         var window = new CornerAnalysisWindow("Segment analysis - " + _sessionFileName, lap, segments, lines, VisibleSessionLaps(),
-            ChannelToggles.Where(c => c.OnOffer).Select(c => new TelemetryChannelInfo { Id = c.Id, Label = c.Label, Colour = c.Colour }).ToList(),
+            ChannelToggles.Where(c => c.IsAvailable).Select(c => c.Info).ToList(),
             _sessionFileName) { Owner = this };
         window.Show();
 
@@ -286,8 +286,8 @@ public partial class MainWindow
                 // The start time comes from the comparison session when it has one, otherwise from
                 // its file path, and otherwise stays null.
                 return TracksideNotesDialog.Show(owner, otherFile, other, other.StartedAt ?? (_comparisonFilePath is not null ? SessionFiles.StartedAt(_comparisonFilePath) : null),
-                    sessionConditions: false,
-                    footnote: belongsToAnotherDriver
+                    beforeReport: false,
+                    lordeRaUnavailable: belongsToAnotherDriver
                         ? $"{other.Driver}'s session - LordeRa only has your own sessions, so write the changes here."
                         : null);
             }
@@ -374,7 +374,7 @@ public partial class MainWindow
 
         var window = new TextReportWindow("Driver report", "Driver report - " + reportFile) { Owner = this };
         // Regenerate always targets reportFile, whatever session the main window shows by then.
-        window.AddAction("Regenerate", async () => await GenerateReportAsync(window, reportFile));
+        window.AddAction("Regenerate", async () => await GenerateClaudeReportAsync(window, reportFile));
         window.AddAction("Trackside notes...", async () =>
         {
             // The notes flow into the prompt, so a report that is already written has
@@ -386,7 +386,7 @@ public partial class MainWindow
                     "The report was written before these notes. Write it again so the coach can take them into account?",
                     "Rewrite", "Not now"))
             {
-                await GenerateReportAsync(window, reportFile);
+                await GenerateClaudeReportAsync(window, reportFile);
             }
         });
         window.AddAction("Printable...", OpenPrintableReport);
@@ -400,7 +400,7 @@ public partial class MainWindow
                 if (ApiKeyDialog.Show(this) && ClaudeReportService.IsConfigured &&
                     ReportStore.Load(_sessionFileName!) is null)
                 {
-                    await GenerateReportAsync(window, reportFile);
+                    await GenerateClaudeReportAsync(window, reportFile);
                 }
             });
         }
@@ -416,7 +416,7 @@ public partial class MainWindow
         // A saved report is displayed as it is, and the coach is not asked again.
         if (saved is not null)
         {
-            ShowSavedReport(window, saved, reset: false);
+            ShowSavedReport(window, saved, generatedJustNow: false);
         }
         else
         {
@@ -425,10 +425,10 @@ public partial class MainWindow
             if (ClaudeReportService.IsConfigured)
             {
                 TracksideNotesDialog.Show(window, _sessionFileName!, _loadedSession, RecordedAt(_loadedSession),
-                    sessionConditions: true);
+                    beforeReport: true);
             }
 
-            await GenerateReportAsync(window, reportFile);
+            await GenerateClaudeReportAsync(window, reportFile);
         }
 
         // A question passed as a command line argument is answered as though it had been typed.
@@ -496,13 +496,13 @@ public partial class MainWindow
             // is treated as a chunk to append.
             var progress = new Progress<ReportProgress>(p =>
             {
-                if (p.TextSoFar is null)
+                if (p.Status is not null)
                 {
                     window.BeginBusy(p.Status);
                     return;
                 }
 
-                streamed.Append(p.TextSoFar);
+                streamed.Append(p.TextDelta);
 
                 // One render per chunk piles up hundreds of full-document rebuilds by the
                 // end of an answer, and each one is progressively slower. A tenth of a second
@@ -562,8 +562,8 @@ public partial class MainWindow
     private void OpenDriverProfile()
     {
         // With no session loaded, the profile opens for VehicleBook's guess for
-        // SessionSource.Other.
-        DriverProfileWindow.Show(this, _loadedSession is { } session ? VehicleBook.KindFor(session.Stats.CarName, session.Source) : VehicleBook.Guess(SessionSource.Other));
+        // SessionSource.IRacing.
+        DriverProfileWindow.Show(this, _loadedSession is { } session ? VehicleBook.KindFor(session.Stats.CarName, session.Source) : VehicleBook.Guess(SessionSource.IRacing));
     }
 
     /// <summary>

@@ -138,7 +138,7 @@ namespace LordeRa.LiveTelemetry
 
             // Takes the lowest slot no current comparison holds, so after a clear the numbering
             // starts again at slot 0.
-            var index = Enumerable.Range(0, 4).First(i => !_comparisons.Any(c => c.Index == i));
+            var index = Enumerable.Range(0, 4).First(i => !_comparisons.Any(c => c.Slot == i));
             var driver = SessionFiles.DriverName(session);
             var sameDriver = _loadedSession != null && string.Equals(driver, SessionFiles.DriverName(_loadedSession), StringComparison.OrdinalIgnoreCase);
             // A run by the open session's own driver is labelled with a slot letter; anyone else's
@@ -195,7 +195,7 @@ namespace LordeRa.LiveTelemetry
 
                     // The label reads as letter, the run's own lap number and its formatted time.
                     var entry = new LapSelectionEntry(lap, $"{letter} {source.LapNumber} - {LapTimeFormatter.Format(source.LapTimeSeconds.Value)}", colour);
-                    entry.VisibilityChanged += OnLapSelectionChanged;
+                    entry.VisibilityChanged += OnSessionLapVisibilityChanged;
                     entry.TargetChanged += OnSessionLapTargetChanged;
                     SessionLaps.Insert(insertAt++, entry);
                     // Strict less-than means that on a tie the earlier lap in source order stays
@@ -214,7 +214,7 @@ namespace LordeRa.LiveTelemetry
                     if (target != null)
                     {
                         foreach (var entry in SessionLaps.Where(e => !LapLabels.IsComparison(e.Lap.LapNumber) &&
-                                                                     e.Lap.LapNumber != target.Lap.LapNumber)
+                                                                     e.Lap.LapNumber != target.LapNumber)
                                                          .ToList())
                         {
                             entry.IsVisible = false;
@@ -403,7 +403,7 @@ namespace LordeRa.LiveTelemetry
         private void ApplyArena(Arena arena, bool remember)
         {
             _arena = arena;
-            var sim = arena == Arena.Sim;
+            var sim = arena == Arena.Simulator;
             ArenaSim.Style = (Style)FindResource(sim ? "SegmentButtonCurrent" : "SegmentButton");
             ArenaTrack.Style = (Style)FindResource(sim ? "SegmentButton" : "SegmentButtonCurrent");
             // The same button is relabelled per arena and points at a different kind of setup
@@ -424,9 +424,9 @@ namespace LordeRa.LiveTelemetry
             }
         }
 
-        private void OnArenaSimClick(object sender, RoutedEventArgs e) => SwitchArena(Arena.Sim);
+        private void OnArenaSimClick(object sender, RoutedEventArgs e) => SwitchArena(Arena.Simulator);
 
-        private void OnArenaTrackClick(object sender, RoutedEventArgs e) => SwitchArena(Arena.Track);
+        private void OnArenaTrackClick(object sender, RoutedEventArgs e) => SwitchArena(Arena.Real);
 
         // Switches which arena you're looking at. On the sessions list the list is refreshed in
         // place; anywhere else you're taken to that arena's latest session.
@@ -439,13 +439,13 @@ namespace LordeRa.LiveTelemetry
             {
                 // On the sessions list the days are rebuilt but no session is opened.
                 SessionsPageView.Refresh();
-                await RefreshDaysAsync();
+                await LoadHomeAsync();
                 return;
             }
 
             // Wherever you WERE belongs to the other arena alone, so leaving it up would put
             // two arenas' worth of the same thing on screen at once.
-            await RefreshDaysAsync();
+            await LoadHomeAsync();
             await OpenSessionsAsync(followLatest: true);
         }
 
@@ -698,7 +698,7 @@ namespace LordeRa.LiveTelemetry
             // Only the car is used from what is read; the source is MyChron or live depending on
             // the file.
             var car = SessionFiles.ReadCarAndTrack(path).Item1;
-            var source = SessionFiles.IsMyChron(path) ? SessionSource.MyChron : SessionSource.Live;
+            var source = SessionFiles.IsMyChron(path) ? SessionSource.MyChron : SessionSource.IRacing;
             var arena = _arena;
             // With no arena chosen yet, every arriving run is announced.
             if (arena != null && VehicleBook.KindFor(car, source).Arena != arena)
@@ -717,7 +717,7 @@ namespace LordeRa.LiveTelemetry
 
             // A new run can be on a new day or on an existing one - either way the list is
             // out of date. A background rebuild, so nothing waits on it.
-            _ = RefreshDaysAsync();
+            _ = LoadHomeAsync();
         }
 
         private async void OnNewRunOpenClick(object sender, RoutedEventArgs e)

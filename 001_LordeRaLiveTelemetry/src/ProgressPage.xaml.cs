@@ -197,7 +197,7 @@ public partial class ProgressPage : UserControl
             }
 
             // When the page is tied to an arena, only cars of that arena count.
-            SessionSource source = SessionFiles.IsMyChron(info.FullName) ? SessionSource.MyChron : SessionSource.Iracing;
+            SessionSource source = SessionFiles.IsMyChron(info.FullName) ? SessionSource.MyChron : SessionSource.IRacing;
             // A car that the vehicle book places in another arena skips the file before it can
             // create or join a group.
             if (arena.HasValue)
@@ -326,7 +326,7 @@ public partial class ProgressPage : UserControl
                 // none yields null and cannot win.
                 return loaded is null
                     ? null
-                    : loaded.Laps.Where(l => l.WasValid && l.LapTimeSeconds.HasValue)
+                    : loaded.Laps.Where(l => l.IsComplete && l.LapTimeSeconds.HasValue)
                                  .MinBy(l => l.LapTimeSeconds!.Value);
             }, token);
             if (candidate is not null && (fastest is null || candidate.LapTimeSeconds!.Value < fastest.LapTimeSeconds!.Value))
@@ -410,6 +410,24 @@ public partial class ProgressPage : UserControl
     /// </summary>
     private static WpfBrush BrushFor(float better, float threshold)
         => better > threshold ? BetterBrush : better < -threshold ? WorseBrush : FlatBrush;
+
+    /// <summary>
+    /// One point per session, numbered from 1 in the order given: the typical lap, the optimal lap
+    /// where one was built, and the best lap drawn last so it sits on top.
+    /// </summary>
+    private void BuildTrend(IReadOnlyList<SessionSummary> summaries)
+    {
+        TrendSeries.Clear();
+        var typical = TrendLine(summaries.Select((s, i) => new ObservablePoint(i + 1, s.TypicalLapSeconds)), TypicalColor, 1.5f);
+        typical.Name = "Typical lap";
+        var optimal = TrendLine(summaries.Select((s, i) => new ObservablePoint(i + 1, s.OptimalLapSeconds)), OptimalColor, 1.5f);
+        optimal.Name = "Optimal lap";
+        var best = TrendLine(summaries.Select((s, i) => new ObservablePoint(i + 1, s.BestLapSeconds)), BestColor, 2.5f);
+        best.Name = "Best lap";
+        TrendSeries.Add(typical);
+        TrendSeries.Add(optimal);
+        TrendSeries.Add(best);
+    }
 
     /// <summary>
     /// Draws straight segments between points with no area fill beneath. Each marker is size 7,

@@ -155,7 +155,7 @@ public partial class SegmentDetailWindow : Window
         // With no channels given, everything this lap can fill: the pedal channels only when
         // pedals were measured.
         _channels = channels.Count > 0 ? channels : [.. TelemetryChannelInfo.All.Where(i =>
-            targetLap.PedalsMeasured ? i.Channel <= TelemetryChannel.Brake : i.Channel is TelemetryChannel.Speed or TelemetryChannel.Steering)];
+            targetLap.PedalsMeasured ? i.Channel <= TelemetryChannel.Brake : i.Channel is TelemetryChannel.Speed or TelemetryChannel.SteeringAngle)];
 
         // Hovering the map moves the same cursor as hovering a chart.
         SegmentMap.PositionHovered += (_, pct) => SetCursor(pct);
@@ -259,7 +259,7 @@ public partial class SegmentDetailWindow : Window
 
         // The map traces only the target lap's samples inside the stretch, with the stretch as its
         // one segment.
-        SegmentMap.SetLap(Trim(_targetLap, segment).Samples, new[] { segment }, cutToStretch: false);
+        SegmentMap.SetLap(Trim(_targetLap, segment).Samples, new[] { segment }, closeLoop: false);
         // The map cursor starts hidden on a new stretch.
         SegmentMap.SetCursor(null);
 
@@ -603,14 +603,14 @@ public partial class SegmentDetailWindow : Window
                 // The marker sits at the lap sample nearest the braking distance.
                 var sample = SampleNearest(row.Lap, brakingAt);
                 markers.Add(new TrackMarker(sample.Latitude, sample.Longitude, brush,
-                    isMarkedLap ? 5.5 : 3.5, isThrottle: false));
+                    isMarkedLap ? 5.5 : 3.5, Hollow: false));
             }
             if (row.Metrics.ThrottleCommitPct is { } throttleAt)
             {
                 var sample = SampleNearest(row.Lap, throttleAt);
                 // Throttle dots are slightly larger than braking dots at the same marking level.
                 markers.Add(new TrackMarker(sample.Latitude, sample.Longitude, brush,
-                    isMarkedLap ? 6 : 4, isThrottle: true));
+                    isMarkedLap ? 6 : 4, Hollow: true));
             }
         }
         SegmentMap.SetMarkers(markers.OrderBy(m => m.Radius).ToList());

@@ -102,7 +102,7 @@ namespace LordeRa.LiveTelemetry
 
         /// <summary>What kind of vehicle the session ran, judged from its car and source.</summary>
         public VehicleKind Kind => VehicleBook.KindFor(_car,
-            SessionFiles.IsMyChron(FilePath) ? SessionSource.MyChron : SessionSource.Ibt);
+            SessionFiles.IsMyChron(FilePath) ? SessionSource.MyChron : SessionSource.IRacing);
 
         public string? Driver => _driver;
 

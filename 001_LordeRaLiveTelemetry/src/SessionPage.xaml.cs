@@ -58,7 +58,7 @@ public partial class SessionPage : UserControl
         LoadedSession session, string fileName, DateTime? recordedAt,
         SessionOverview? overview, TracksideNote? note, SavedReport? report)
     {
-        _kart = session.Source == SessionSource.Kart;
+        _kart = session.Source == SessionSource.MyChron;
 
         LapsText.Text = overview is null
             ? "no timed laps"
@@ -333,7 +333,7 @@ public partial class SessionPage : UserControl
     {
         var engine = overview?.Engine;
         // The card appears only for kart sessions whose overview has engine figures.
-        if (engine is null || session.Source != SessionSource.Kart)
+        if (engine is null || session.Source != SessionSource.MyChron)
         {
             EngineCard.Visibility = Visibility.Collapsed;
             return;
@@ -461,7 +461,7 @@ public partial class SessionPage : UserControl
         var settled = QuickFeel.Read(note?.Feel, _segmentCount);
         // When Read returns null, both fields are cleared and no feel or corner button is shown as
         // chosen.
-        _felt = settled?.Felt;
+        _felt = settled?.Feel;
         _worstSegment = settled?.WorstSegment;
         ShowTapped();
 

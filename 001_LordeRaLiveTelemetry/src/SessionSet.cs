@@ -42,7 +42,7 @@ public static class SessionSet
                 var session = await SessionFiles.LoadAsync(path);
                 // A null result and a session with no lap time both go to the left-out list
                 // instead of stopping the batch.
-                if (session is null || !session.Laps.Any(l => l.TimeSeconds is not null))
+                if (session is null || !session.Laps.Any(l => l.LapTimeSeconds is not null))
                 {
                     left.Add($"{file}: no timed laps");
                     continue;

@@ -162,12 +162,12 @@ namespace LordeRa.LiveTelemetry
                 // invoked from a window action, so the window is updated directly.
                 var progress = new Progress<ReportProgress>(update =>
                 {
-                    if (update.Phase == ReportPhase.Asking)
+                    if (update.Phase == ReportPhase.Sending)
                     {
                         window.SetBusyMessage("The coach is going through the day");
                         return;
                     }
-                    if (update.Phase != ReportPhase.Streaming)
+                    if (update.Phase != ReportPhase.Writing)
                         return;
 
                     window.SetBusyMessage("Writing the team summary");
@@ -255,7 +255,7 @@ namespace LordeRa.LiveTelemetry
                 {
                     // Unlike the summary stream this repaints on every non-empty delta, without
                     // throttling.
-                    if (update.Phase != ReportPhase.Streaming || update.TextDelta.Length == 0)
+                    if (update.Phase != ReportPhase.Writing || update.TextDelta.Length == 0)
                         return;
                     streamed.Append(update.TextDelta);
                     window.SetBody(streamed.ToString());

@@ -74,7 +74,7 @@ public static class TeamSessionFlow
 
         // The names are index-aligned with sessions; Entries and the interview pairing rely on
         // names[i] belonging to sessions[i].
-        List<string> names = TeamSessionBuilder.Names(sessions);
+        IReadOnlyList<string> names = TeamSessionBuilder.Names(sessions);
         window.SetHeader("Team session - " + string.Join(", ", names));
 
         // The team key is computed once here and captured by the Regenerate and chat closures, so
@@ -84,10 +84,10 @@ public static class TeamSessionFlow
         // leaves the current report on screen.
         window.AddAction("Regenerate", async () =>
         {
-            if (DebriefSessionsDialog.Show(window, sessions, renewOnClose: true))
+            if (DebriefSessionsDialog.Show(window, sessions, team: true))
                 await Renew();
         });
-        window.AddAction("Setup and notes...", () => DebriefSessionsDialog.Show(window, sessions, renewOnClose: true));
+        window.AddAction("Setup and notes...", () => DebriefSessionsDialog.Show(window, sessions, team: true));
         window.AddAction("Report for a driver...", async () =>
         {
             string? driver = PickDialog.Show(window, "Report for a driver",
@@ -111,7 +111,7 @@ public static class TeamSessionFlow
         // fastest is not the driver written about. So the broad interview supplies what the
         // numbers leave out about each of them, and the per-driver ones go alongside it.
         window.SetBody("Write down each driver's setup and anything worth knowing, then the coach writes the team report.");
-        if (DebriefSessionsDialog.Show(window, sessions, renewOnClose: true))
+        if (DebriefSessionsDialog.Show(window, sessions, team: true))
             await Renew();
         else
             window.SetBody("Press Regenerate when the setup sheets and notes are ready.");
@@ -217,7 +217,7 @@ public static class TeamSessionFlow
                     return;
                 }
 
-                if (update.Phase != ReportPhase.Streaming) return;
+                if (update.Phase != ReportPhase.Writing) return;
                 window.SetBusyMessage("Writing the report");
                 streamed.Append(update.TextDelta);
                 // Every piece is appended, but the body is redrawn at most once every 150 ms:
@@ -235,14 +235,14 @@ public static class TeamSessionFlow
             // Conversation starts as null, so writing a new report under this key drops the chat
             // held with the earlier one.
             SavedReport saved = new(
-                Key: key,
+                SessionFile: key,
                 GeneratedAtUtc: DateTime.UtcNow,
-                PromptVersion: 0,
-                BucketSecondsUsed: [],
+                TargetLapNumber: 0,
+                LapNumbers: [],
                 ReportText: reportText,
                 Conversation: null,
                 Interview: interview?.ToList(),
-                RecordingFiles: sessions.Select(s => s.FileName).ToList());
+                Sessions: sessions.Select(s => s.FileName).ToList());
 
             ReportStore.Save(saved);
             Show(window, saved, justNow: true);
@@ -322,7 +322,7 @@ public static class TeamSessionFlow
             {
                 // Unlike GenerateAsync, each chat piece is drawn as it arrives, with no
                 // throttling.
-                if (update.Phase != ReportPhase.Streaming || update.TextDelta.Length == 0) return;
+                if (update.Phase != ReportPhase.Writing || update.TextDelta.Length == 0) return;
                 streamed.Append(update.TextDelta);
                 window.SetBody(streamed.ToString());
                 window.ScrollToEnd();

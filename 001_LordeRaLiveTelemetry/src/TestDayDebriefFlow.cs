@@ -8,6 +8,7 @@
  * the window and save under the key from Key, so Print, Show and ChatAsync all read back the same
  * SavedReport.
  */
+using System.IO;
 using System.Text;
 using System.Windows;
 using LordeRa.Core.Analysis;
@@ -99,14 +100,14 @@ public static class TestDayDebriefFlow
         window.AddAction("Print...", () => Print(key, true));
         window.AddAction("Regenerate", async () =>
         {
-            if (DebriefSessionsDialog.Show(window, sessions, reportExists: false))
+            if (DebriefSessionsDialog.Show(window, sessions, team: false))
                 await GenerateAsync();
         });
         window.AddAction("Sessions & notes...", async () =>
         {
             // Renaming sessions or writing notes changes what the debrief says about each one, so once
             // there is a debrief this offers to write it again.
-            if (DebriefSessionsDialog.Show(window, sessions, reportExists: false) && ReportStore.Load(key) is not null
+            if (DebriefSessionsDialog.Show(window, sessions, team: false) && ReportStore.Load(key) is not null
                 && AppDialog.Confirm(window, "Write it again?",
                     "Write the debrief again, with the names and notes as they are now?", "Write it again", "Not now"))
                 await GenerateAsync();
@@ -125,7 +126,7 @@ public static class TestDayDebriefFlow
         }
 
         window.SetBody("Name the sessions and write down what changed, then the coach writes the debrief.");
-        if (DebriefSessionsDialog.Show(window, sessions, reportExists: false))
+        if (DebriefSessionsDialog.Show(window, sessions, team: false))
             await GenerateAsync();
         else
             window.SetBody("Press Regenerate when the sessions and notes are ready.");
@@ -168,12 +169,12 @@ public static class TestDayDebriefFlow
                 var lastRender = DateTime.MinValue;
                 var streamProgress = new Progress<ReportProgress>(update =>
                 {
-                    if (update.Phase == ReportPhase.Reasoning)
+                    if (update.Phase == ReportPhase.Thinking)
                     {
                         window.SetBusyMessage("The coach is going through the day");
                         return;
                     }
-                    if (update.Phase != ReportPhase.WritingText) return;
+                    if (update.Phase != ReportPhase.Writing) return;
 
                     window.SetBusyMessage("Writing the debrief");
                     streamed.Append(update.TextDelta);
@@ -300,7 +301,7 @@ public static class TestDayDebriefFlow
             var progress = new Progress<ReportProgress>(update =>
             {
                 // Unlike the debrief, every chat delta redraws the body with no throttling.
-                if (update.Phase != ReportPhase.WritingText || update.TextDelta.Length == 0) return;
+                if (update.Phase != ReportPhase.Writing || update.TextDelta.Length == 0) return;
                 streamed.Append(update.TextDelta);
                 window.SetBody(streamed.ToString());
                 window.ScrollToEnd();

@@ -633,6 +633,16 @@ public static partial class PrintableReportBuilder
         }
     }
 
+    /// <summary>The theme's axis in print colours: grey labels and faint grid lines on white paper.</summary>
+    private static Axis BuildLightAxis(string name, double? min, double? max, AxisPosition position)
+    {
+        var axis = ChartTheme.BuildAxis(name, min, max, position);
+        axis.LabelsPaint = new LiveChartsCore.SkiaSharpView.Painting.SolidColorPaint(PrintAxisLabel);
+        axis.NamePaint = new LiveChartsCore.SkiaSharpView.Painting.SolidColorPaint(PrintAxisLabel);
+        axis.SeparatorsPaint = new LiveChartsCore.SkiaSharpView.Painting.SolidColorPaint(PrintGridLine) { StrokeThickness = 1f };
+        return axis;
+    }
+
     /// <summary>
     /// The shared heading style used by the sections, conversation, charts and upper-case report
     /// lines.

@@ -21,7 +21,7 @@ public static class ChartTheme
     public static readonly SKTypeface TerminalTypeface = SKTypeface.FromFamilyName(TerminalFont);
     public static readonly SKTypeface UiTypeface = SKTypeface.FromFamilyName("Segoe UI");
 
-    public static Axis BuildAxis(string name, double? min, double? max, AxisPosition position) =>
+    public static Axis BuildAxis(string name, double? min = null, double? max = null, AxisPosition position = AxisPosition.Start) =>
         new()
         {
             Name = name,

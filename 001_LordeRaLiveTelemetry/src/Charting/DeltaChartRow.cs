@@ -190,11 +190,38 @@ public sealed class DeltaChartRow : INotifyPropertyChanged
     {
         ClearSessionSeries();
         // A null lap empties the reference, so later refreshes show "--" and plot nothing.
-        _referenceSamples = lap?.Samples ?? Array.Empty<LapSample>();
+        _referenceSamples = (IReadOnlyList<LapSample>?)lap?.Samples ?? Array.Empty<LapSample>();
         // The lap number is kept so the next refresh does not reset again. The zeroed count makes
         // that refresh replot every sample of the current lap against the new reference.
         ResetLiveTrace(_currentLapNumber);
         CurrentValueText = "--";
+    }
+
+    // Review: one line per shown lap against the reference, in the lap's own colour or the row's
+    // line colour when it has none. No reference, or one too short to interpolate, draws none.
+    public void ShowSessionDeltas(IReadOnlyList<LapTrace> laps, LapTrace? reference, Func<LapTrace, SKColor?> colourFor)
+    {
+        SetReferenceLap(reference);
+        if (_referenceSamples.Count < 2) return;
+        double min = 0, max = 0;
+        foreach (var lap in laps.Where(l => l != reference && l.Samples.Count > 0))
+        {
+            var deltas = ComputeDeltaSeries(lap.Samples, _referenceSamples);
+            min = Math.Min(min, deltas.Min());
+            max = Math.Max(max, deltas.Max());
+            var series = new LineSeries<CorePoint>
+            {
+                Values = lap.Samples.Select((s, i) => new CorePoint(s.DistancePct * 100, deltas[i])).ToList(),
+                Stroke = new SolidColorPaint(colourFor(lap) ?? LineColor, 1.6f),
+                Fill = null,
+                GeometrySize = 0,
+                LineSmoothness = 0,
+                Name = LapLabels.Format(lap.LapNumber)
+            };
+            _sessionSeries.Add(series);
+            Series.Add(series);
+        }
+        ApplyYRange(min, max, ReviewWindowSeconds);
     }
 
     // Re-baselines the live trace against a freshly chosen reference.

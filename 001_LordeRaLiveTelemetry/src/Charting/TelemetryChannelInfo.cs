@@ -5,6 +5,7 @@
  * units. A chart can therefore call Select on each sample and plot the result without further
  * scaling. A null bound leaves that end of the axis to LiveCharts, and a non-null bound pins it.
  */
+using IrsdkSharper.Enums;
 using LordeRa.Core.Telemetry;
 using SkiaSharp;
 using System;
@@ -29,6 +30,9 @@ public sealed record TelemetryChannelInfo(
     double? YMax,
     Func<LapSample, double> Select)
 {
+    /// <summary>How the sim stores the channel; every catalogue channel is a float.</summary>
+    public IrSdkVariableType SampleType { get; init; } = IrSdkVariableType.irFloat;
+
     /// <summary>
     /// Scales radian readings (steering angle, yaw rate, slip angle) to degrees, so 1 rad becomes
     /// about 57.3 deg.
@@ -90,9 +94,9 @@ public sealed record TelemetryChannelInfo(
             s => s.Brake * 100.0),
         new(TelemetryChannel.SteeringAngle, "Steering angle", "deg", TradingCyan, YMin: null, YMax: null,
             s => s.SteeringWheelAngle * RadiansToDegrees),
-        new(TelemetryChannel.FrontTyreTemperature, "Front tyre temp", "degC", TyreFront, YMin: null, YMax: null,
+        new(TelemetryChannel.FrontTyreTemp, "Front tyre temp", "degC", TyreFront, YMin: null, YMax: null,
             s => s.FrontTyreTempC),
-        new(TelemetryChannel.RearTyreTemperature, "Rear tyre temp", "degC", TyreRear, YMin: null, YMax: null,
+        new(TelemetryChannel.RearTyreTemp, "Rear tyre temp", "degC", TyreRear, YMin: null, YMax: null,
             s => s.RearTyreTempC),
         new(TelemetryChannel.FrontTyrePressure, "Front tyre pressure", "kPa", TyreFront, YMin: null, YMax: null,
             s => s.FrontTyrePressureKpa),
@@ -108,13 +112,13 @@ public sealed record TelemetryChannelInfo(
             s => s.Rpm),
         new(TelemetryChannel.Gear, "Gear", "", SKColors.WhiteSmoke, YMin: -1, YMax: null,
             s => s.Gear),
-        new(TelemetryChannel.LateralG, "Lateral G", "g", TradingPink, YMin: -3, YMax: 3,
+        new(TelemetryChannel.LatAccel, "Lateral G", "g", TradingPink, YMin: -3, YMax: 3,
             s => s.LatAccel * MetersPerSecondSquaredToG),
-        new(TelemetryChannel.LongitudinalG, "Longitudinal G", "g", TradingTeal, YMin: -3, YMax: 3,
+        new(TelemetryChannel.LongAccel, "Longitudinal G", "g", TradingTeal, YMin: -3, YMax: 3,
             s => s.LongAccel * MetersPerSecondSquaredToG),
-        new(TelemetryChannel.RideHeightFront, "Ride height front", "mm", TyreFront, YMin: null, YMax: null,
+        new(TelemetryChannel.FrontRideHeight, "Ride height front", "mm", TyreFront, YMin: null, YMax: null,
             s => (s.Suspension.LfRideHeightM + s.Suspension.RfRideHeightM) / 2.0 * MetresToMm),
-        new(TelemetryChannel.RideHeightRear, "Ride height rear", "mm", TyreRear, YMin: null, YMax: null,
+        new(TelemetryChannel.RearRideHeight, "Ride height rear", "mm", TyreRear, YMin: null, YMax: null,
             s => (s.Suspension.LrRideHeightM + s.Suspension.RrRideHeightM) / 2.0 * MetresToMm),
         new(TelemetryChannel.SplitterHeight, "Splitter height", "mm", TradingAmber, YMin: null, YMax: null,
             s => s.Suspension.SplitterHeightM * MetresToMm),
@@ -122,25 +126,25 @@ public sealed record TelemetryChannelInfo(
         // Per-corner damper travel — push/pull of the spring-damper. Useful for
         // reading how much a corner is working (compressed vs extended) and
         // correlating it against braking, steering, and yaw rate.
-        new(TelemetryChannel.DamperTravelLf, "Damper travel LF", "mm", TradingCyan, YMin: null, YMax: null,
+        new(TelemetryChannel.TravelLf, "Damper travel LF", "mm", TradingCyan, YMin: null, YMax: null,
             s => s.Suspension.LfTravelM * MetresToMm),
-        new(TelemetryChannel.DamperTravelRf, "Damper travel RF", "mm", TradingTeal, YMin: null, YMax: null,
+        new(TelemetryChannel.TravelRf, "Damper travel RF", "mm", TradingTeal, YMin: null, YMax: null,
             s => s.Suspension.RfTravelM * MetresToMm),
-        new(TelemetryChannel.DamperTravelLr, "Damper travel LR", "mm", TradingViolet, YMin: null, YMax: null,
+        new(TelemetryChannel.TravelLr, "Damper travel LR", "mm", TradingViolet, YMin: null, YMax: null,
             s => s.Suspension.LrTravelM * MetresToMm),
-        new(TelemetryChannel.DamperTravelRr, "Damper travel RR", "mm", TradingPink, YMin: null, YMax: null,
+        new(TelemetryChannel.TravelRr, "Damper travel RR", "mm", TradingPink, YMin: null, YMax: null,
             s => s.Suspension.RrTravelM * MetresToMm),
 
         // Per-corner damper velocity (sign = bump/rebound), read from the shock
         // velocity sensor. The axis is fixed to ±ShockSpeedRange so a stray
         // sample can't blow out the Y axis.
-        new(TelemetryChannel.DamperSpeedLf, "Damper speed LF", "mm/s", TradingCyan,
+        new(TelemetryChannel.ShockSpeedLf, "Damper speed LF", "mm/s", TradingCyan,
             YMin: -300, YMax: ShockSpeedRange, s => s.Suspension.LfShockVelMs * MetresToMm),
-        new(TelemetryChannel.DamperSpeedRf, "Damper speed RF", "mm/s", TradingTeal,
+        new(TelemetryChannel.ShockSpeedRf, "Damper speed RF", "mm/s", TradingTeal,
             YMin: -300, YMax: ShockSpeedRange, s => s.Suspension.RfShockVelMs * MetresToMm),
-        new(TelemetryChannel.DamperSpeedLr, "Damper speed LR", "mm/s", TradingViolet,
+        new(TelemetryChannel.ShockSpeedLr, "Damper speed LR", "mm/s", TradingViolet,
             YMin: -300, YMax: ShockSpeedRange, s => s.Suspension.LrShockVelMs * MetresToMm),
-        new(TelemetryChannel.DamperSpeedRr, "Damper speed RR", "mm/s", TradingPink,
+        new(TelemetryChannel.ShockSpeedRr, "Damper speed RR", "mm/s", TradingPink,
             YMin: -300, YMax: ShockSpeedRange, s => s.Suspension.RrShockVelMs * MetresToMm),
     ];
 }

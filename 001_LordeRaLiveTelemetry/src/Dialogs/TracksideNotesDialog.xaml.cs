@@ -153,7 +153,7 @@ namespace LordeRa.LiveTelemetry.Dialogs
         /// The dialog frames both launch points the same way - the menu item that edits notes on
         /// demand, and the step that opens before a report.
         /// </summary>
-        public static bool Show(Window owner, string sessionFileName, LoadedSession session, DateTime? recordedAt, bool beforeReport, string? lordeRaUnavailable = null)
+        public static bool Show(Window owner, string sessionFileName, LoadedSession session, DateTime? recordedAt, bool beforeReport = false, string? lordeRaUnavailable = null)
         {
             // Owner is set before ShowDialog so the layout's CenterOwner placement centres on that
             // window.

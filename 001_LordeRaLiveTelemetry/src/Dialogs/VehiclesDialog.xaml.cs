@@ -162,7 +162,7 @@ public partial class VehiclesDialog : Window
     {
         if (_settingKind || VehicleList.SelectedItem is not VehicleRow row) return;
         // An unset (null) check box counts as a real track.
-        Remember(row, new VehicleKind(row.Kind.Machine, SimBox.IsChecked == true ? Arena.Sim : Arena.RealTrack));
+        Remember(row, new VehicleKind(row.Kind.Machine, SimBox.IsChecked == true ? Arena.Simulator : Arena.Real));
     }
 
     private void Remember(VehicleRow row, VehicleKind kind)

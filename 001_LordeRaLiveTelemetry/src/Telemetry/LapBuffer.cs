@@ -175,7 +175,7 @@ public sealed class LapBuffer
     private void AppendSample(in TelemetrySample sample, float elapsedSeconds)
     {
         _currentLap.Samples.Add(new LapSample(
-            LapDistPct: sample.LapDistPct,
+            DistancePct: sample.LapDistPct,
             Throttle: sample.Throttle,
             Brake: sample.Brake,
             Clutch: sample.Clutch,
@@ -193,7 +193,7 @@ public sealed class LapBuffer
             FrontTyrePressureKpa: sample.FrontTyrePressureKpa,
             RearTyrePressureKpa: sample.RearTyrePressureKpa,
             FuelLevelL: sample.FuelLevelL,
-            ElapsedTimeSeconds: elapsedSeconds,
+            ElapsedSeconds: elapsedSeconds,
             Latitude: sample.Latitude,
             Longitude: sample.Longitude,
             Suspension: sample.Suspension));

@@ -154,7 +154,7 @@ public sealed class SimulatedTelemetrySource : ITelemetrySource
         // Each sixth of the lap is one gear higher: distPct 0.52 gives (int)3.12 = 3, so gear 4.
         var gear = 1 + ((int)(distPct * 6) % 6);
 
-        // SessionElapsedTimeSeconds carries time within the current lap, and fuel falls by 2.4 per
+        // LapCurrentLapTime carries time within the current lap, and fuel falls by 2.4 per
         // lap from 50.
         return new TelemetrySample(
             Lap: lapNumber,
@@ -162,21 +162,21 @@ public sealed class SimulatedTelemetrySource : ITelemetrySource
             Throttle: throttle,
             Brake: brake,
             Clutch: 0f,
-            SpeedKmh: speed,
-            EngineRpm: rpm,
+            Speed: speed,
+            Rpm: rpm,
             Gear: gear,
             SteeringWheelAngle: (float)(wave * 0.6),
+            LatAccel: (float)(Math.Cos(distPct * Math.PI * 6.0) * 0.5),
+            LongAccel: (throttle - brake) * 9.0f,
             YawRate: (float)(wave * 12.0),
-            LongAccelG: (throttle - brake) * 9.0f,
-            LatAccelG: (float)(Math.Cos(distPct * Math.PI * 6.0) * 0.5),
             VelocityX: speed,
             VelocityY: (float)(wave * speed * 0.12),
-            TireTempLF: (float)(78 + Math.Abs(wave) * 8),
-            TireTempRF: (float)(84 + Math.Abs(wave) * 6),
-            TireTempLR: (float)(160 + Math.Abs(wave) * 6),
-            TireTempRR: (float)(165 + Math.Abs(wave) * 5),
-            FuelLevel: (float)(50 - (lapNumber * 2.4) - (distPct * 2.4)),
-            SessionElapsedTimeSeconds: elapsedInLapSeconds,
+            FrontTyreTempC: (float)((78 + Math.Abs(wave) * 8) + (84 + Math.Abs(wave) * 6)) / 2f,
+            RearTyreTempC: (float)((160 + Math.Abs(wave) * 6) + (165 + Math.Abs(wave) * 5)) / 2f,
+            FrontTyrePressureKpa: 0f,
+            RearTyrePressureKpa: 0f,
+            FuelLevelL: (float)(50 - (lapNumber * 2.4) - (distPct * 2.4)),
+            LapCurrentLapTime: elapsedInLapSeconds,
             Latitude: FakeLatitude(distPct),
             Longitude: FakeLongitude(distPct));
     }

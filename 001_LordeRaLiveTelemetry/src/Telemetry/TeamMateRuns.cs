@@ -89,7 +89,7 @@ public static class TeamMateRuns
             {
                 
                 var driverOnly = SessionIndexCache.GetDriver(file.FullName, file.Length);
-                if (driverOnly.Found)
+                if (driverOnly.Known)
                 {
                     return (cached.Value.Track, cached.Value.Car, driverOnly.Driver, when);
                 }

@@ -526,6 +526,19 @@ public static class ClaudeReportService
     /// </summary>
     public static bool UsesAccessCode => AccessCodeProvider?.Invoke() is { Length: > 0 };
 
+    /// <summary>True when an access code or an API key is at hand, so a report call can go out.</summary>
+    public static bool IsConfigured => Configured() is not null;
+
+    /// <summary>
+    /// The address a request really goes to. When the LORDERA_SERVICE_URL environment variable
+    /// holds a base address (a local stand-in, say), the path of <paramref name="url"/> is sent
+    /// there instead.
+    /// </summary>
+    public static string Routed(string url) =>
+        Environment.GetEnvironmentVariable("LORDERA_SERVICE_URL") is { Length: > 0 } baseUrl
+            ? baseUrl.TrimEnd('/') + new Uri(url).PathAndQuery
+            : url;
+
     /// <summary>
     /// One user message carrying the whole day's summary, with the larger 16000-token cap because
     /// the debrief prompt allows up to 1200 words across several sections.
@@ -807,7 +820,7 @@ public static class ClaudeReportService
 
     /// <summary>
     /// Where a request goes and the one credential header it carries. Configured builds one of two
-    /// fixed pairs.
+    /// pairs, each at its Routed address.
     /// </summary>
     private readonly record struct Route(string Url, string HeaderName, string HeaderValue);
 
@@ -955,7 +968,7 @@ public static class ClaudeReportService
         // effect on the next request.
         var code = AccessCodeProvider?.Invoke();
         if (code is { Length: > 0 })
-            return new Route(CoachEndpoint, "X-LordeRa-Code", code);
+            return new Route(Routed(CoachEndpoint), "X-LordeRa-Code", code);
 
         // The environment variable is read only when the delegate is unset or returns null, not
         // when it returns an empty string.
@@ -964,7 +977,7 @@ public static class ClaudeReportService
         // A whitespace-only key counts as missing and yields no route.
         return string.IsNullOrWhiteSpace(key)
             ? null
-            : new Route(DirectEndpoint, "x-api-key", key);
+            : new Route(Routed(DirectEndpoint), "x-api-key", key);
     }
 
     /// <summary>

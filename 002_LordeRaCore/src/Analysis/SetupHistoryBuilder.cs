@@ -137,7 +137,7 @@ public static class SetupHistoryBuilder
     /// Every track one vehicle has run on, with how many distinct sessions
     /// it has there, most-used first.
     /// </summary>
-    public static IReadOnlyList<(string Vehicle, int Sessions)> Tracks(string vehicle)
+    public static IReadOnlyList<(string Track, int Runs)> Tracks(string vehicle)
     {
         // Unlike notes, summaries are not required to carry setup values.
         var fromSessions = Summarised()
@@ -154,9 +154,9 @@ public static class SetupHistoryBuilder
         return fromSessions.Concat(fromNotes)
             .Where(r => r.track is { Length: > 0 })
             .GroupBy(r => TrackAliases.CanonicalName(r.track) ?? r.track!, StringComparer.OrdinalIgnoreCase)
-            .Select(g => (Vehicle: g.Key,
-                          Sessions: g.Select(r => r.file).Distinct(StringComparer.OrdinalIgnoreCase).Count()))
-            .OrderByDescending(t => t.Sessions)
+            .Select(g => (Track: g.Key,
+                          Runs: g.Select(r => r.file).Distinct(StringComparer.OrdinalIgnoreCase).Count()))
+            .OrderByDescending(t => t.Runs)
             .ToList();
     }
 

@@ -35,4 +35,6 @@ public enum TelemetryChannel
     SplitterHeight,
     TravelLf, TravelRf, TravelLr, TravelRr,
     ShockSpeedLf, ShockSpeedRf, ShockSpeedLr, ShockSpeedRr,
+    /// <summary>No signal: a heading row in the program's channel list.</summary>
+    NavBarSpacer,
 }
