@@ -216,9 +216,9 @@ namespace LordeRa.LiveTelemetry.Dialogs
                 // The setup was read off the car, so the dialog shows it rather than asking again.
                 // Read with the same code the report uses, so the sheet and the report see the same set.
                 FixedFields.Visibility = Visibility.Collapsed;
-                // Only items whose Source is FromSession are listed here; items from any other
+                // Only items whose Source is Recorded are listed here; items from any other
                 // source are not shown in this list.
-                var ran = SessionSetup.For(_session, _existing).Items.Where(i => i.Source == SetupSource.FromSession).ToList();
+                var ran = SessionSetup.For(_session, _existing, null).Items.Where(i => i.Source == SetupSource.Recorded).ToList();
                 SheetCaption.Text = ran.Count > 0
                     ? $"Read from the iRacing file - {ran.Count} settings. Add anything the file does not hold."
                     : "This file has no setup in it. Add what the car ran.";

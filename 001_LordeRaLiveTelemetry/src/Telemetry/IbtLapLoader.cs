@@ -121,19 +121,19 @@ public static partial class IbtLapLoader
                     Latitude: data.Lat ?? 0.0,
                     Longitude: data.Lon ?? 0.0,
                     Suspension: new SuspensionSample(
-                        LFshockDefl: data.LFshockDefl ?? 0f,
-                        RFshockDefl: data.RFshockDefl ?? 0f,
-                        LRshockDefl: data.LRshockDefl ?? 0f,
-                        RRshockDefl: data.RRshockDefl ?? 0f,
-                        LFshockVel: data.LFshockVel ?? 0f,
-                        RFshockVel: data.RFshockVel ?? 0f,
-                        LRshockVel: data.LRshockVel ?? 0f,
-                        RRshockVel: data.RRshockVel ?? 0f,
-                        LFrideHeight: data.LFrideHeight ?? 0f,
-                        RFrideHeight: data.RFrideHeight ?? 0f,
-                        LRrideHeight: data.LRrideHeight ?? 0f,
-                        RRrideHeight: data.RRrideHeight ?? 0f,
-                        FrontCalcRideHeight: data.CFSRrideHeight ?? 0f)));
+                        LfTravelM: data.LFshockDefl ?? 0f,
+                        RfTravelM: data.RFshockDefl ?? 0f,
+                        LrTravelM: data.LRshockDefl ?? 0f,
+                        RrTravelM: data.RRshockDefl ?? 0f,
+                        LfShockVelMs: data.LFshockVel ?? 0f,
+                        RfShockVelMs: data.RFshockVel ?? 0f,
+                        LrShockVelMs: data.LRshockVel ?? 0f,
+                        RrShockVelMs: data.RRshockVel ?? 0f,
+                        LfRideHeightM: data.LFrideHeight ?? 0f,
+                        RfRideHeightM: data.RFrideHeight ?? 0f,
+                        LrRideHeightM: data.LRrideHeight ?? 0f,
+                        RrRideHeightM: data.RRrideHeight ?? 0f,
+                        SplitterHeightM: data.CFSRrideHeight ?? 0f)));
 
                 return Task.CompletedTask;
             }
@@ -152,8 +152,8 @@ public static partial class IbtLapLoader
         var (car, track, yamlText, ambientTemp, trackTemp, driver) = ReadSessionYaml(filePath);
 
         // LapCount below still counts every completed lap; only the best time and fuel use are
-        // limited to laps that pass IsUsableLap.
-        var usableLaps = allLaps.Where(IsUsableLap).ToList();
+        // limited to laps that pass CornerMetricsCalculator.Usable.
+        var usableLaps = allLaps.Where(CornerMetricsCalculator.Usable).ToList();
 
         // Fuel use: the drop in tank level across a lap's samples. Laps without
         // a drop are ignored.
@@ -167,22 +167,22 @@ public static partial class IbtLapLoader
         // null when no usable lap is timed. Fuel example: a lap starting at 40.0 L and ending at
         // 37.5 L burns 2.5 L. A refuelled lap gives a negative value and was filtered out above.
         var stats = new SessionStats(
-            Car: car, Track: track,
-            AirTemp: ambientTemp ?? (weatherSampleCount > 0 ? airTempSum / weatherSampleCount : null),
-            TrackTemp: trackTemp ?? (weatherSampleCount > 0 ? trackTempSum / weatherSampleCount : null),
+            CarName: car, TrackName: track,
+            AirTempC: ambientTemp ?? (weatherSampleCount > 0 ? airTempSum / weatherSampleCount : null),
+            TrackTempC: trackTemp ?? (weatherSampleCount > 0 ? trackTempSum / weatherSampleCount : null),
             LapCount: allLaps.Count,
             BestLapSeconds: usableLaps.Count > 0
                 ? usableLaps.Min(l => l.LapTimeSeconds)
                 : null,
-            AvgFuelPerLap: fuelPerLap.Count > 0 ? (float?)fuelPerLap.Average() : null,
-            BrakeBias: lastBrakeBias);
+            AvgFuelPerLapL: fuelPerLap.Count > 0 ? (float?)fuelPerLap.Average() : null,
+            BrakeBiasPct: lastBrakeBias);
 
         return new LoadedSession(
             FileName: Path.GetFileName(filePath),
             Laps: allLaps,
             Stats: stats,
-            SetupYaml: yamlText,
-            SetupSummary: setup.Build(),
+            CarSetupYaml: yamlText ?? "",
+            Setup: setup.Build(),
             Driver: driver);
     }
 
