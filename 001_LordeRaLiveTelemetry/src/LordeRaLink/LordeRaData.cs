@@ -2,7 +2,7 @@
  * Reads the signed-in user's LordeRa logbook (tracks, vehicles, events, sessions, setup changes and
  * feedback) from the cloud sync service into a LordeRaSnapshot. The first successful read is kept
  * for the rest of the process; SignOutAsync clears it through ForgetCache. The request goes to the
- * Routed address, so LORDERA_SERVICE_URL points it at a local stand-in (stubs/cloud-sync).
+ * Routed address, so LORDERA_SERVICE_URL points it at a local stand-in (stubs/coach-server).
  */
 using System.Net.Http;
 using System.Net.Http.Headers;
