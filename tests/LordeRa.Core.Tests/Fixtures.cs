@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using LordeRa.Core;
 using LordeRa.Core.Telemetry;
 
 namespace LordeRa.Core.Tests;
@@ -7,6 +8,10 @@ namespace LordeRa.Core.Tests;
 /// <summary>Input the tests make themselves: laps, sessions and recordings in a temp folder.</summary>
 internal static class Fixtures
 {
+    /// <summary>Everything the core stores goes to one temp folder for the whole run.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void StoreInTemp() => LordeRaStorage.Root = TempFolder();
+
     public static string TempFolder()
     {
         var dir = Path.Combine(Path.GetTempPath(), "lordera-tests", Guid.NewGuid().ToString("N"));
