@@ -34,7 +34,7 @@ internal static class Fixtures
             bool braking = pct is > 0.22f and < 0.29f || pct is > 0.62f and < 0.69f;
             if (i > 0) elapsed += 2000f / count / speed;
             lap.Samples.Add(new LapSample(pct, braking ? 0f : 1f, braking ? 0.8f : 0f, 0f, speed, 6000f * speed / 45f,
-                3, (dip1 + dip2) * 1.2f, (dip1 + dip2) * 12f, braking ? -9f : 2f, 0f, speed, 0f, 80f, 78f, 170f, 168f,
+                3, (dip1 + dip2) * 1.2f, (dip1 + dip2) * 12f, braking ? -9f : 2f, (dip1 + dip2) * 0.6f, speed, 0f, 80f, 78f, 170f, 168f,
                 40f - number * 0.1f, elapsed, 41.57 + 0.004 * MathF.Sin(pct * 2 * MathF.PI),
                 2.26 + 0.004 * MathF.Cos(pct * 2 * MathF.PI)));
         }
