@@ -4,7 +4,7 @@ using LordeRa.Core.Telemetry;
 namespace LordeRa.Core.Tests;
 
 /// <summary>The naming rules: lap times, lap labels and the alias books.</summary>
-public class LapTimeFormatterTests
+public class NamingRulesTests
 {
     [Theory]
     [InlineData(90.5f, "1:30.500")]
