@@ -217,7 +217,7 @@ public partial class MainWindow : Window
         {
             // Ticks outside live analysis do nothing, so the charts stay still while a saved
             // session is being reviewed.
-            if (_viewMode == ViewMode.LiveAnalysis)
+            if (_viewMode == ViewMode.Live)
                 RefreshVisibleRows();
         };
 
@@ -383,7 +383,7 @@ public partial class MainWindow : Window
 
         // Live rows come from the fixed LiveChannels list and ignore the toggles; First throws if
         // a listed channel has no entry in TelemetryChannelInfo.All.
-        if (_viewMode == ViewMode.LiveAnalysis)
+        if (_viewMode == ViewMode.Live)
         {
             foreach (var channel in LiveChannels)
             {
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
         // finishing just before a switch to review leaves the review rows alone.
         Dispatcher.BeginInvoke(() =>
         {
-            if (_viewMode != ViewMode.LiveAnalysis) return;
+            if (_viewMode != ViewMode.Live) return;
             var all = _lapBuffer.CompletedLapsSnapshot();
             foreach (var row in VisibleRows)
                 row.RebuildHistory(all);
@@ -463,7 +463,7 @@ public partial class MainWindow : Window
         {
             // A cleared reference (None) is not replaced by later best laps; only the session-best
             // mode follows them.
-            if (_viewMode != ViewMode.LiveAnalysis || _referenceMode != ReferenceMode.SessionBest) return;
+            if (_viewMode != ViewMode.Live || _referenceMode != ReferenceMode.SessionBest) return;
 
             // The copied best trace becomes the reference immediately.
             ApplyReferenceLap(lap, DescribeReferenceLap("Session best", lap));

@@ -42,7 +42,6 @@ namespace LordeRa.LiveTelemetry
             /// </summary>
             SessionReview,
             SetupDoctor,
-            LiveAnalysis,
         }
 
         // ── Report window ────────────────────────────────────────────────────

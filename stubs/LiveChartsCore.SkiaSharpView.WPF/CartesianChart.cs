@@ -2,10 +2,11 @@
  * Stand-in for the LiveChartsCore.SkiaSharpView.WPF package, which no registry here serves. It is
  * a WPF element hosting the chart of the served LiveChartsCore.SkiaSharpView package: the series,
  * axes, layout and scaling are that package's SKCartesianChart, and this element only draws the
- * chart's image at its own size, again whenever a chart property, the series collection or the
- * size changes.
+ * chart's image, on a transparent background, at its own size, again whenever a chart property,
+ * the series or axis collections, a series or axis property, a series' values or the size changes.
  */
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
@@ -19,7 +20,9 @@ namespace LiveChartsCore.SkiaSharpView.WPF;
 
 public class CartesianChart : FrameworkElement
 {
-    private readonly SKCartesianChart _chart = new();
+    private readonly SKCartesianChart _chart = new() { Background = SKColors.Transparent };
+    private readonly List<INotifyPropertyChanged> _elements = [];
+    private readonly List<INotifyCollectionChanged> _valueLists = [];
 
     public static readonly DependencyProperty SeriesProperty = Register(nameof(Series), typeof(IEnumerable<ISeries>));
     public static readonly DependencyProperty XAxesProperty = Register(nameof(XAxes), typeof(IEnumerable<ICartesianAxis>));
@@ -64,9 +67,33 @@ public class CartesianChart : FrameworkElement
         if (e.Property == SeriesProperty) owner._chart.Series = owner.Series ?? [];
         else if (e.Property == XAxesProperty) owner._chart.XAxes = owner.XAxes ?? [];
         else owner._chart.YAxes = owner.YAxes ?? [];
+        owner.Rehook();
     }
 
-    private void OnCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e) => InvalidateVisual();
+    private void OnCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e) => Rehook();
+
+    private void OnValuesChanged(object? sender, NotifyCollectionChangedEventArgs e) => InvalidateVisual();
+
+    // A series may be handed new values, so any series or axis change hooks everything afresh.
+    private void OnElementChanged(object? sender, PropertyChangedEventArgs e) => Rehook();
+
+    private void Rehook()
+    {
+        foreach (var element in _elements) element.PropertyChanged -= OnElementChanged;
+        foreach (var values in _valueLists) values.CollectionChanged -= OnValuesChanged;
+        _elements.Clear();
+        _valueLists.Clear();
+        foreach (var series in Series ?? [])
+        {
+            _elements.Add(series);
+            if (series.Values is INotifyCollectionChanged values) _valueLists.Add(values);
+        }
+        _elements.AddRange(XAxes ?? []);
+        _elements.AddRange(YAxes ?? []);
+        foreach (var element in _elements) element.PropertyChanged += OnElementChanged;
+        foreach (var values in _valueLists) values.CollectionChanged += OnValuesChanged;
+        InvalidateVisual();
+    }
 
     protected override void OnRender(System.Windows.Media.DrawingContext drawingContext)
     {
