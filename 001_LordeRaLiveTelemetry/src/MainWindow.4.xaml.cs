@@ -1,7 +1,7 @@
 /*
  * Builds the main window's visual tree in code and handles lap-distance interaction on its charts.
  * InitializeComponent creates the navigation bars, banners, day-runs pane, action bar, sidebar
- * with track map and tiles, chart area and stacked pages, and wires each control to a handler. The
+ * with track map, tiles and the Laps and channel lists, chart area and stacked pages, and wires each control to a handler. The
  * fixed delta chart and every chart made from the channel template get the same four mouse
  * handlers. A press on any of them starts one shared drag state: start and end fractions, a width
  * flag, and the chart holding mouse capture. UpdateDrag extends that state and EndDrag turns it
@@ -332,6 +332,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Bottom,
             ItemTemplate = MapSegmentButtonTemplate()
         };
+        mapSegmentButtons.SetBinding(ItemsControl.ItemsSourceProperty, nameof(SegmentEntries));
         MapPanel = new Grid { Margin = new Thickness(8), Children = { MainTrackMap, mapSegmentButtons } };
         TileBestLap = TileValue();
         TileOptimal = TileValue();
@@ -357,21 +358,37 @@ public partial class MainWindow : Window
                 TileBiasCard
             }
         };
+        // The Laps list ticks the laps shown and picks the target; the channel list the charts.
+        var lapsList = new ItemsControl { ItemTemplate = LapEntryTemplate() };
+        lapsList.SetBinding(ItemsControl.ItemsSourceProperty, nameof(SessionLaps));
+        var channelList = new ItemsControl { ItemTemplate = ChannelToggleTemplate() };
+        channelList.SetBinding(ItemsControl.ItemsSourceProperty, nameof(ChannelToggles));
         Sidebar = new Border
         {
             Width = 300,
             Child = new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-                Content = new StackPanel { Children = { ShowOptimalCheck, MapPanel, TilesPanel } }
+                Content = new StackPanel
+                {
+                    Children =
+                    {
+                        ShowOptimalCheck, MapPanel, TilesPanel,
+                        SidebarHeading("Laps"), lapsList, SidebarHeading("Channels"), channelList
+                    }
+                }
             }
         };
 
         // Charts.
         var deltaChart = new CartesianChart { Height = 140 };
         HookChart(deltaChart);
+        deltaChart.SetBinding(CartesianChart.SeriesProperty, nameof(DeltaRow) + "." + nameof(DeltaChartRow.Series));
+        deltaChart.SetBinding(CartesianChart.XAxesProperty, nameof(DeltaRow) + "." + nameof(DeltaChartRow.XAxes));
+        deltaChart.SetBinding(CartesianChart.YAxesProperty, nameof(DeltaRow) + "." + nameof(DeltaChartRow.YAxes));
         DeltaChartHost = new Grid { Children = { deltaChart, NewSelectionBand(), NewCursorLine() } };
         ChannelChartHost = new ItemsControl { ItemTemplate = ChannelChartTemplate() };
+        ChannelChartHost.SetBinding(ItemsControl.ItemsSourceProperty, nameof(VisibleRows));
         var chartArea = new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -550,6 +567,9 @@ public partial class MainWindow : Window
     {
         var chart = new FrameworkElementFactory(typeof(CartesianChart));
         chart.SetValue(FrameworkElement.HeightProperty, 140d);
+        chart.SetBinding(CartesianChart.SeriesProperty, new Binding(nameof(ChannelChartRow.Series)));
+        chart.SetBinding(CartesianChart.XAxesProperty, new Binding(nameof(ChannelChartRow.XAxes)));
+        chart.SetBinding(CartesianChart.YAxesProperty, new Binding(nameof(ChannelChartRow.YAxes)));
         chart.AddHandler(UIElement.MouseMoveEvent, new MouseEventHandler(OnChartPointerMoved));
         chart.AddHandler(UIElement.MouseLeaveEvent, new MouseEventHandler(OnChartPointerLeft));
         chart.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnChartDragStart));
@@ -577,6 +597,60 @@ public partial class MainWindow : Window
         root.AppendChild(chart);
         root.AppendChild(band);
         root.AppendChild(cursor);
+        return new DataTemplate { VisualTree = root };
+    }
+
+    private static TextBlock SidebarHeading(string text) =>
+        new() { Text = text, FontWeight = FontWeights.SemiBold, Margin = new Thickness(8, 8, 8, 2) };
+
+    /// <summary>
+    /// One Laps list row: the tick shows the lap, the round choice makes it the target, and the
+    /// swatch carries the lap's accent. Both choices bind two-way, so the entry raises its events.
+    /// </summary>
+    private static DataTemplate LapEntryTemplate()
+    {
+        var shown = new FrameworkElementFactory(typeof(CheckBox));
+        shown.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(LapSelectionEntry.IsVisible)));
+        var target = new FrameworkElementFactory(typeof(RadioButton));
+        target.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(LapSelectionEntry.IsTarget)));
+        target.SetValue(FrameworkElement.ToolTipProperty, "Target lap");
+        var swatch = new FrameworkElementFactory(typeof(Rectangle));
+        swatch.SetValue(FrameworkElement.WidthProperty, 10d);
+        swatch.SetValue(FrameworkElement.HeightProperty, 10d);
+        swatch.SetValue(FrameworkElement.MarginProperty, new Thickness(2, 0, 4, 0));
+        swatch.SetBinding(Shape_FillProperty, new Binding(nameof(LapSelectionEntry.Accent)));
+        var name = new FrameworkElementFactory(typeof(TextBlock));
+        name.SetBinding(TextBlock.TextProperty, new Binding(nameof(LapSelectionEntry.DisplayName)));
+
+        var root = new FrameworkElementFactory(typeof(StackPanel));
+        root.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        root.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 1, 8, 1));
+        root.AppendChild(shown);
+        root.AppendChild(target);
+        root.AppendChild(swatch);
+        root.AppendChild(name);
+        return new DataTemplate { VisualTree = root };
+    }
+
+    /// <summary>
+    /// One channel list row: a heading where the toggle is one, and a tick that turns the channel
+    /// on and off; an unavailable channel's row is collapsed.
+    /// </summary>
+    private static DataTemplate ChannelToggleTemplate()
+    {
+        var heading = new FrameworkElementFactory(typeof(TextBlock));
+        heading.SetBinding(TextBlock.TextProperty, new Binding(nameof(ChannelToggle.DisplayName)));
+        heading.SetBinding(UIElement.VisibilityProperty, new Binding(nameof(ChannelToggle.HeadingVisibility)));
+        heading.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
+        var tick = new FrameworkElementFactory(typeof(CheckBox));
+        tick.SetBinding(ContentControl.ContentProperty, new Binding(nameof(ChannelToggle.DisplayName)));
+        tick.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(ChannelToggle.IsSelected)));
+
+        var root = new FrameworkElementFactory(typeof(StackPanel));
+        root.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 1, 8, 1));
+        root.SetBinding(UIElement.VisibilityProperty, new Binding(nameof(ChannelToggle.Visibility)));
+        root.AppendChild(heading);
+        root.AppendChild(tick);
         return new DataTemplate { VisualTree = root };
     }
 
