@@ -190,7 +190,8 @@ namespace LordeRa.LiveTelemetry
 
                 // Keyed by the exact sessions - a day with another session in it is a
                 // different day, so it is a different summary.
-                var saved = new SavedReport(key, DateTime.UtcNow, 0, new List<int>(), report);
+                var saved = new SavedReport(key, DateTime.UtcNow, 0, new List<int>(), report,
+                    Sessions: drivers().SelectMany(d => d.Sessions).Select(s => s.FileName).ToList());
                 ReportStore.Save(saved);
 
                 // Replaces the throttled streamed text with the complete report.
@@ -302,7 +303,7 @@ namespace LordeRa.LiveTelemetry
             // Keeps the first 12 hex characters (48 bits) of the SHA-256 digest, lowercased
             // because Convert.ToHexString returns uppercase.
             string digest = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(joined)))[..12].ToLowerInvariant();
-            return "teamday-" + digest;
+            return "team-day-" + digest;
         }
     }
 }

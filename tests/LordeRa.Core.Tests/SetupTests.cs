@@ -1,4 +1,5 @@
 using LordeRa.Core.Analysis;
+using LordeRa.Core.Telemetry.Xrk;
 
 namespace LordeRa.Core.Tests;
 
@@ -53,5 +54,19 @@ public class SetupTests
         Assert.Contains("hot outer shoulder", tread[0].Reading);
         Assert.Contains("Even across the tread", tread[1].Reading);
         Assert.Contains(findings, f => f.Measurement.Contains("started at 150 kPa") && f.Measurement.Contains("a rise of 22 kPa"));
+    }
+
+    [Fact]
+    public async Task KartSheetChangesOnlyWhatWasEnteredAndCarriesTheRest()
+    {
+        var kart = await XrkSessionLoader.LoadSessionAsync(Fixtures.Xrk(Fixtures.TempFolder()));
+        var carried = new Dictionary<string, string> { ["Cold pressure FL"] = "0.62", ["Rear sprocket"] = "80", ["Carb needle"] = "clip 3" };
+        var note = new TracksideNote("", "", DateTime.UtcNow, Setup: new() { ["Cold pressure FL"] = "0.60", ["Rear sprocket"] = "82" });
+
+        var sheet = SessionSetup.For(kart, note, carried);
+
+        Assert.Equal(["Cold pressure FL: 0.62 -> 0.60", "Rear sprocket: 80 -> 82"],
+            SessionSetup.Describe(sheet, "the last run", includeSheet: false).Skip(1).Select(l => l.Trim()));
+        Assert.Contains(sheet.Items, i => i is { Name: "Carb needle", Value: "clip 3", Source: SetupSource.CarriedForward });
     }
 }

@@ -34,6 +34,38 @@ public class TeamAndDayTests
     }
 
     [Fact]
+    public void TeamDayNamesEachRunAndItsKindFromTheNotes()
+    {
+        var at = new DateTime(2026, 6, 21, 11, 0, 0);
+        TracksideNotes.Save("heat-ana.ibt", new TracksideNote("", "", DateTime.UtcNow, SessionName: "Heat 1",
+            Setup: new() { [SessionSetup.Kind] = "race" }));
+
+        var brief = TeamDayBuilder.Build([
+            new TeamDayDriver("Ana", [Fixtures.Session("heat-ana.ibt", 1.02f, driver: "Ana", at: at)], null),
+            new TeamDayDriver("Ben", [Fixtures.Session("heat-ben.ibt", driver: "Ben", at: at.AddMinutes(1))], null)]);
+
+        Assert.Contains("Run 1 of 1 - 11:00, race \"Heat 1\"", brief);
+        Assert.Contains("Where a run says what it was - race, testing", brief);
+    }
+
+    [Fact]
+    public void SavedTeamDayIsListedWithItsRecordings()
+    {
+        var folder = Fixtures.TempFolder();
+        foreach (var name in new[] { "day-ana.ibt", "day-ben.ibt" })
+        {
+            File.WriteAllText(Path.Combine(folder, name), name);
+            SessionSummaryCache.Put(SessionSummaryBuilder.Build(Fixtures.Session(name), Path.Combine(folder, name), new DateTime(2026, 6, 21)));
+        }
+
+        var card = ReportCards.Describe(new SavedReport("team-day-0123456789ab", DateTime.UtcNow, 0, [], "The day.",
+            Sessions: ["day-ana.ibt", "day-ben.ibt"]));
+
+        Assert.Equal(("TEAM DAY", "Barcelona - Porsche 992 Cup"), (card.Kindly, card.Title));
+        Assert.Contains("2 recordings", card.Detail);
+    }
+
+    [Fact]
     public void TestDayDebriefReadsTheSessionsInOrder()
     {
         var morning = Fixtures.Session("am.ibt", at: new DateTime(2026, 6, 21, 9, 0, 0));

@@ -181,7 +181,7 @@ public static partial class IbtLapLoader
             FileName: Path.GetFileName(filePath),
             Laps: allLaps,
             Stats: stats,
-            CarSetupYaml: yamlText ?? "",
+            CarSetupYaml: yamlText,
             Setup: setup.Build(),
             Driver: driver);
     }

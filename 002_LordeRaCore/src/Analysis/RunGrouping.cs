@@ -83,11 +83,18 @@ public static partial class RunGrouping
             .OrderBy(g => g.StartedAt ?? DateTime.MaxValue)
             .Select(RunOf)
             .ToList();
-    }
 
-    /// <summary>Numbers the runs from 1 in the order they are handed over.</summary>
-    private static TrackRun RunOf(Grouping group, int index) =>
-        new(index + 1, group.Sessions, group.StartedAt, "", FromLordeRa: group.LordeRaId is not null);
+        // Numbers the runs from 1 in the order they are handed over. A run is named and kinded by
+        // the first of its sessions' notes that says so.
+        TrackRun RunOf(Grouping group, int index)
+        {
+            var runNotes = group.Sessions.Select(s => notes[s]).Where(n => n is not null).ToList();
+            return new(index + 1, group.Sessions, group.StartedAt,
+                runNotes.Select(n => n.SessionName).FirstOrDefault(n => !string.IsNullOrWhiteSpace(n)) ?? "",
+                FromLordeRa: group.LordeRaId is not null,
+                Kind: runNotes.Select(n => SessionSetup.KindOf(n.Setup)).FirstOrDefault(k => k is not null));
+        }
+    }
 
     private sealed class Grouping
     {

@@ -104,7 +104,7 @@ public static partial class XrkSessionLoader
             laps,
             new SessionStats(header.Vehicle, header.Track, null, null, laps.Count,
                 laps.Min(l => l.LapTimeSeconds), null, null),
-            CarSetupYaml: "",
+            CarSetupYaml: null,
             Channels: Channels,
             Source: SessionSource.MyChron,
             Driver: header.Racer,
