@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using LordeRa.Core.Analysis;
 
 namespace LordeRa.Core.Tests;
@@ -41,6 +42,41 @@ public sealed class CoachReportTests : IDisposable
         Assert.Equal(report, string.Concat(phases.Select(p => p.TextDelta)));
         Assert.Contains("OVERVIEW", report);
         Assert.Contains("YOUR DRIVING STYLE", report);
+        Assert.Contains("SAME EVERY LAP?", report);
+
+        // The closing drill line is stored under the track and read back, as the program does.
+        var key = TrackSegments.KeyFor(session.Stats.TrackName, session.Stats.CarName);
+        var drill = Drills.Parse(report, TrackSegments.SegmentsFor(session.Stats.TrackName, session.Laps[0]),
+            TrackGeometry.LapLengthMetres(session.Laps[0].Samples), "coach.ibt");
+        Drills.Save(key, drill!);
+        var back = Drills.Load(key);
+        Assert.Equal((2, DrillMetric.MinSpeed, true, 72.6f), (back!.SegmentNumber, back.Metric, back.AtLeast, back.Target));
+    }
+
+    [Fact]
+    public async Task InterviewAnswersYieldTheStatedSheetValues()
+    {
+        ClaudeReportService.AccessCodeProvider = () => "CODE-1";
+        ChatMessage[] asked = [new("assistant", "1. What gearing did Race 1 run?")];
+
+        var stated = await ClaudeReportService.ExtractSheetValuesAsync(ClaudeReportService.WithInterview("summary",
+            [.. asked, new("user", "race1.xrk: Rear sprocket 82, cold pressure FL 0.60 and caster up 1 dot")]));
+        var none = await ClaudeReportService.ExtractSheetValuesAsync(ClaudeReportService.WithInterview("summary",
+            [.. asked, new("user", "It felt loose all day.")]));
+
+        Assert.Equal([new("race1.xrk", "Rear sprocket", "82"), new ClaudeReportService.StatedValue("race1.xrk", "cold pressure FL", "0.60")], stated);
+        Assert.Empty(none);
+    }
+
+    [Fact]
+    public async Task ChatRuleWithAFigureComesBackAsAProfileNote()
+    {
+        ClaudeReportService.AccessCodeProvider = () => "CODE-1";
+        var reply = await ClaudeReportService.ContinueChatAsync("summary", "report", [],
+            "Thanks. The minimum pressure is 159 kPa in this series.");
+
+        var remembered = Regex.Matches(reply, @"^REMEMBER:\s*(.+)$", RegexOptions.Multiline).Select(m => m.Groups[1].Value);
+        Assert.Equal(["The minimum pressure is 159 kPa in this series."], remembered);
     }
 
     [Fact]
@@ -52,6 +88,7 @@ public sealed class CoachReportTests : IDisposable
 
         Assert.Contains("Why was lap 3 at 1:31.2 slower?", reply);
         Assert.Contains("1:31.2", reply);
+        Assert.DoesNotContain("REMEMBER:", reply);
     }
 
     [Fact]
