@@ -1,7 +1,8 @@
 /*
  * Builds the main window's visual tree in code and handles lap-distance interaction on its charts.
  * InitializeComponent creates the navigation bars, banners, day-runs pane, action bar, sidebar
- * with track map, tiles and the Laps and channel lists, chart area and stacked pages, and wires each control to a handler. The
+ * with track map, tiles and the Laps and channel lists, chart area and stacked pages, and wires
+ * each control to a handler. The
  * fixed delta chart and every chart made from the channel template get the same four mouse
  * handlers. A press on any of them starts one shared drag state: start and end fractions, a width
  * flag, and the chart holding mouse capture. UpdateDrag extends that state and EndDrag turns it
