@@ -35,12 +35,16 @@ public static class ReportPrinting
         // The queue first, and the page size taken from its default ticket. A queue whose ticket does
         // not give a page size falls back to 794×1123.
         PrintQueue? pdf = null;
+        LocalPrintServer? server = null;
+        PrintQueueCollection? queues = null;
         // Any exception while listing queues is swallowed, and the search then counts as finding
         // no PDF queue.
         try
         {
-            pdf = new LocalPrintServer()
-                .GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
+            server = new LocalPrintServer();
+            queues = server
+                .GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+            pdf = queues
                 .FirstOrDefault(q => q.Name.Contains("Print to PDF", StringComparison.OrdinalIgnoreCase));
         }
         catch
@@ -50,6 +54,7 @@ public static class ReportPrinting
 
         if (pdf is null)
         {
+            Release(queues, server);
             Print(buildDocument, jobName);
             return;
         }
@@ -70,6 +75,23 @@ public static class ReportPrinting
         {
             // The save is best-effort; an unwritable printer must not crash the popout.
         }
+        finally
+        {
+            Release(queues, server);
+        }
+    }
+
+    private static void Release(PrintQueueCollection? queues, LocalPrintServer? server)
+    {
+        if (queues is not null)
+        {
+            foreach (PrintQueue queue in queues)
+            {
+                queue.Dispose();
+            }
+            queues.Dispose();
+        }
+        server?.Dispose();
     }
 
     public static void Print(Func<FlowDocument> buildDocument, string jobName)
