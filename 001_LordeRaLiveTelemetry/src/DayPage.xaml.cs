@@ -172,12 +172,16 @@ public partial class DayPage : UserControl
 
             if (summary is not null)
             {
-                // The recorded setup is read from disk, so off the UI thread.
-                var setup = await Task.Run(() => (CarSetupValues.Recorded(path),
-                    CarSetupValues.RecordedFile(path)), cts.Token);
+                try
+                {
+                    // The recorded setup is read from disk, so off the UI thread.
+                    var setup = await Task.Run(() => (CarSetupValues.Recorded(path),
+                        CarSetupValues.RecordedFile(path)), cts.Token);
 
-                // Notes are looked up by file name, not full path.
-                sessions.Add(new(path, name, when, summary, TracksideNotes.Load(name), setup.Item1, setup.Item2));
+                    // Notes are looked up by file name, not full path.
+                    sessions.Add(new(path, name, when, summary, TracksideNotes.Load(name), setup.Item1, setup.Item2));
+                }
+                catch (OperationCanceledException) { return; }
             }
         }
 
@@ -215,6 +219,7 @@ public partial class DayPage : UserControl
             }
         }
 
+        if (cts.Token.IsCancellationRequested) return;
         SessionSummaryCache.Save();    // flushes the summaries put above
 
         // Build receives every run that produced a summary, in the order the files were listed.
