@@ -5,7 +5,7 @@
  * three lists. Refresh re-reads every session's notes from disk to rewrite the summaries and the
  * status count; it runs once after the rows exist and again after each notes dialog. Write and
  * Cancel both pass every row through SaveName before closing, so typed names are stored either way
- * and only the dialog result differs.
+ * and only the dialog result differs; Write stays open when a name could not be saved.
  */
 using System;
 using System.Collections.Generic;
@@ -32,6 +32,7 @@ public partial class DebriefSessionsDialog : Window
     /// </summary>
     private readonly List<TextBox> _names = new();
     private readonly List<TextBlock> _summaries = new();
+    private bool _saveFailed;
 
     private DebriefSessionsDialog(IReadOnlyList<LoadedSession> sessions, bool team)
     {
@@ -222,13 +223,17 @@ public partial class DebriefSessionsDialog : Window
             // The failure is caught rather than thrown, so the loops in Write and Cancel go on to
             // the remaining rows.
             StatusText.Text = "Couldn't save the name: " + ex.Message;
+            _saveFailed = true;
         }
     }
 
     private void OnWriteClick(object sender, RoutedEventArgs e)
     {
+        _saveFailed = false;
         for (var i = 0; i < _sessions.Count; i++)
             SaveName(i);
+        if (_saveFailed)
+            return;
 
         // Setting DialogResult closes the modal window and makes Show return true.
         DialogResult = true;
