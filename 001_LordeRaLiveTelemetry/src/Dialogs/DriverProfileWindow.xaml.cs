@@ -21,6 +21,7 @@ public partial class DriverProfileWindow : Window
 {
     private readonly string _path;
     private string _saved = string.Empty;
+    private string _readError = string.Empty;
 
     private DriverProfileWindow(VehicleKind kind)
     {
@@ -41,7 +42,9 @@ public partial class DriverProfileWindow : Window
         catch (Exception ex)
         {
             _saved = string.Empty;
-            Say("Couldn't read the profile: " + ex.Message);
+            _readError = "Couldn't read the profile: " + ex.Message;
+            Say(_readError);
+            NotesBox.IsReadOnly = true;
         }
 
         // Assigning the text raises TextChanged, but because it equals _saved the Save button
@@ -89,6 +92,11 @@ public partial class DriverProfileWindow : Window
 
     private void ShowCount()
     {
+        if (_readError.Length > 0)
+        {
+            Say(_readError);
+            return;
+        }
         // Only lines whose first non-space character is '-' count as notes. Example: "- brakes
         // late\n  - smooth hands\nLikes oversteer" gives 2.
         var count = NotesBox.Text.Split('\n').Count(line => line.TrimStart().StartsWith('-'));
