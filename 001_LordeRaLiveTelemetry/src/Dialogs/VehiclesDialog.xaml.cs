@@ -70,9 +70,9 @@ public partial class VehiclesDialog : Window
         {
             var cached = SessionIndexCache.Get(file.FullName, file.Length);
             // Skips files the cache gives nothing for, or whose vehicle name is null or empty;
-            // only the second part of the cached pair is used. The empty check comes before
-            // trimming, so a name of only spaces gets through as "".
-            if (cached is not var (_, car) || string.IsNullOrEmpty(car)) continue;
+            // only the second part of the cached pair is used. A name of only spaces counts as
+            // empty and is skipped too.
+            if (cached is not var (_, car) || string.IsNullOrWhiteSpace(car)) continue;
 
             car = car.Trim();
             counts[car] = counts.GetValueOrDefault(car) + 1;
