@@ -101,7 +101,7 @@ namespace LordeRa.LiveTelemetry
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
 
             // Creates the target folder if it is missing and does nothing if it already exists.
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            if (Path.GetDirectoryName(path) is { Length: > 0 } directory) Directory.CreateDirectory(directory);
             // File.Create replaces any earlier card at this path, and the using statement closes
             // the stream once the method ends.
             using var stream = File.Create(path);
