@@ -484,7 +484,9 @@ public partial class MainWindow : Window
             SessionDelta? delta = null;
             foreach (var (path, date) in before)
             {
-                var previous = await SessionFiles.LoadAsync(path, cts.Token);
+                LoadedSession? previous;
+                try { previous = await SessionFiles.LoadAsync(path, cts.Token); }
+                catch (Exception) when (!cts.Token.IsCancellationRequested) { continue; }
                 // Cancellation is checked after each load, so switching sessions stops the walk
                 // between files.
                 if (cts.Token.IsCancellationRequested) return;
