@@ -380,6 +380,12 @@ public partial class MainWindow
             // The notes flow into the prompt, so a report that is already written has
             // nothing about them - offer to rewrite it when the user edits the notes.
             string? sessionFile = _sessionFileName;
+            if (!string.Equals(sessionFile, reportFile, StringComparison.OrdinalIgnoreCase))
+            {
+                window.SetStatus("This report is for " + reportFile + " - open that run in the main window to edit its notes.");
+                return;
+            }
+
             if (sessionFile is not null && EditTracksideNotes(window) &&
                 ReportStore.Load(sessionFile) is not null &&
                 AppDialog.Confirm(window, "Rewrite the report?",
@@ -398,7 +404,7 @@ public partial class MainWindow
             window.AddAction("Report access...", async () =>
             {
                 if (ApiKeyDialog.Show(this) && ClaudeReportService.IsConfigured &&
-                    ReportStore.Load(_sessionFileName!) is null)
+                    ReportStore.Load(reportFile) is null)
                 {
                     await GenerateClaudeReportAsync(window, reportFile);
                 }
