@@ -80,7 +80,7 @@ public sealed class NewSessionWatcher : IDisposable
     /// </summary>
     private void OnChanged(object sender, FileSystemEventArgs e)
     {
-        if (!IsSession(e.FullPath) || _announced.Contains(e.FullPath))
+        if (!IsSession(e.FullPath))
             return;
 
         _settle.Dispatcher.BeginInvoke(() =>
