@@ -221,7 +221,8 @@ public partial class SegmentDetailWindow : Window
         // the optimum and the best-lap choice.
         var rankedLaps = metricsByLap.Where(x => x.Metrics.SegmentSeconds is > 0f).ToList();
         _optimumLapNumber = rankedLaps.Count > 0 ? rankedLaps.MinBy(x => x.Metrics.SegmentSeconds).Metrics?.LapNumber : null;
-        _bestLapNumber = rankedLaps.Count > 0 ? rankedLaps.MinBy(x => x.Lap.LapTimeSeconds!.Value).Lap?.LapNumber : null;
+        var timedLaps = rankedLaps.Where(x => x.Lap.LapTimeSeconds is not null).ToList();
+        _bestLapNumber = timedLaps.Count > 0 ? timedLaps.MinBy(x => x.Lap.LapTimeSeconds!.Value).Lap?.LapNumber : null;
         // Null when the target lap had no metrics; every delta then shows "--".
         var selectedMetrics = metricsByLap.FirstOrDefault(x => x.Lap == _targetLap).Metrics;
 
