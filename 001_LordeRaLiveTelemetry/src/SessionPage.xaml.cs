@@ -366,6 +366,7 @@ public partial class SessionPage : UserControl
         if (string.IsNullOrWhiteSpace(text))
         {
             VerdictPanel.Visibility = Visibility.Collapsed;
+            AskCoachButton.Visibility = Visibility.Visible;
             return;
         }
 
