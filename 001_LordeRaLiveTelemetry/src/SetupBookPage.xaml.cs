@@ -238,8 +238,8 @@ public partial class SetupBookPage : UserControl
         HistoryGrid.ColumnDefinitions.Clear();
         HistoryGrid.RowDefinitions.Clear();
 
-        // With no history the page explains where sheets come from and returns before the parts
-        // card or grid is built.
+        // With no history the page explains where sheets come from, refreshes the parts card for
+        // the vehicle, and returns before the grid is built.
         if (history is null)
         {
             TitleChanged?.Invoke(this, (_car ?? "Setup book", "nothing written down yet"));
@@ -249,6 +249,7 @@ public partial class SetupBookPage : UserControl
                   "has nothing to point at."
                 : "No sheets written down yet for anything. Open a session and use Setup and notes... - " +
                   "a kart records nothing about itself, so this is the only history there is.";
+            FillParts();
             return;
         }
 
