@@ -112,7 +112,17 @@ public partial class SetupWindow : Window
         }
 
         // Only the single chosen file has its setup read, after the scan finishes.
-        var earlier = CarSetupValues.Parse(IbtLapLoader.ReadSetupYaml(previous.Value.Path));
+        IReadOnlyDictionary<string, string> earlier;
+        try
+        {
+            earlier = CarSetupValues.Parse(IbtLapLoader.ReadSetupYaml(previous.Value.Path));
+        }
+        catch (Exception ex)
+        {
+            // An unreadable earlier recording leaves the card collapsed.
+            Debug.WriteLine(ex.Message);
+            return;
+        }
         var changes = CarSetupValues.Diff(earlier, setup);
 
         ChangesCard.Visibility = Visibility.Visible;
