@@ -63,6 +63,12 @@ public static class ShareSheet
                 args.Request.Data.Properties.Title = title;
                 args.Request.Data.SetStorageItems(items);
             }
+            catch (Exception ex)
+            {
+                // An exception leaving an async void handler would reach the dispatcher, so the
+                // request is failed with a message instead.
+                args.Request.FailWithDisplayText(ex.Message);
+            }
             finally
             {
                 // In finally so the request is released even when a file lookup throws.
