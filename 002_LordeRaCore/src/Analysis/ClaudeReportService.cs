@@ -993,8 +993,11 @@ public static class ClaudeReportService
             using var error = JsonDocument.Parse(body);
             // Only a body shaped like {"error": {"message": "..."}} with a non-empty message is
             // used. An empty message falls through to the status text.
-            if (error.RootElement.TryGetProperty("error", out var e)
+            if (error.RootElement.ValueKind == JsonValueKind.Object
+                && error.RootElement.TryGetProperty("error", out var e)
+                && e.ValueKind == JsonValueKind.Object
                 && e.TryGetProperty("message", out var msg)
+                && msg.ValueKind == JsonValueKind.String
                 && msg.GetString() is { Length: > 0 } message)
                 return message;
         }
