@@ -486,7 +486,8 @@ public static class ReportDocumentBuilder
                 Margin = new Thickness(0, 12, 0, 0)
             };
         }
-        if (CoachReport.IsHeading(line))
+        // A numbered line in capitals is an item of a list, not a heading.
+        if (CoachReport.IsHeading(line) && !Regex.IsMatch(line, @"^\d+\.\s"))
         {
             return HeadingBlock(CoachReport.Sentence(line), first);
         }

@@ -70,7 +70,10 @@ public sealed class CoachReport
             // drill line replaces an earlier one.
             if (t.StartsWith("DRILL:", StringComparison.OrdinalIgnoreCase)) { drill = t; continue; }
 
-            if (IsHeading(t)) { raw.Add((t, new List<string>())); continue; }
+            var inList = raw.Count > 0 && Numbered.IsMatch(t) &&
+                         (raw[^1].Heading.StartsWith("PRIORITIES", StringComparison.Ordinal) ||
+                          raw[^1].Heading.StartsWith("QUESTIONS", StringComparison.Ordinal));
+            if (!inList && IsHeading(t)) { raw.Add((t, new List<string>())); continue; }
 
             (raw.Count > 0 ? raw[^1].Lines : preamble).Add(t);
         }
