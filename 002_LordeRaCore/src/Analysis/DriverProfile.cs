@@ -56,9 +56,9 @@ public static class DriverProfile
             note = note.Trim();
             if (note.Length == 0) return;
             var existing = File.Exists(path) ? File.ReadAllText(path) : null;
-            // The check searches the whole file text, header included, so a note that is any
-            // substring of what is already there is skipped.
-            if (existing?.Contains(note, StringComparison.OrdinalIgnoreCase) == true) return;
+            // The check compares against each bullet's note text, date prefix removed, so only a
+            // note with the same wording as one already there is skipped.
+            if (existing?.Split('\n').Any(line => NoteText(line).Equals(note, StringComparison.OrdinalIgnoreCase)) == true) return;
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             if (existing is null) File.WriteAllText(path, Header);
             File.AppendAllText(path, $"- [{DateTime.Now:d MMM yyyy}] {note}{Environment.NewLine}");
@@ -68,6 +68,19 @@ public static class DriverProfile
             // A notebook that cannot be written must not cost the driver the report they opened
             // the app for.
         }
+    }
+
+    private static string NoteText(string line)
+    {
+        var text = line.Trim();
+        if (!text.StartsWith('-')) return "";
+        text = text[1..].TrimStart();
+        if (text.StartsWith('['))
+        {
+            var end = text.IndexOf(']');
+            if (end >= 0) text = text[(end + 1)..];
+        }
+        return text.Trim();
     }
 
     /// <summary>So there is a file to open and edit even before a driver has told the coach anything.</summary>
