@@ -21,6 +21,8 @@ public static class IgnoredSessions
     /// Null means not loaded yet; Forget puts it back to null.
     /// </summary>
     private static HashSet<string>? _ignored;
+    /// <summary>True when the file was there but could not be read, so saving must not overwrite it.</summary>
+    private static bool _readFailed;
 
     private static string BookPath => LordeRaStorage.File("ignored.json");
 
@@ -60,6 +62,7 @@ public static class IgnoredSessions
     private static void LoadIfNeeded()
     {
         if (_ignored is not null) return;
+        _readFailed = false;
         try
         {
             _ignored = !File.Exists(BookPath)
@@ -68,16 +71,22 @@ public static class IgnoredSessions
                                       ?? new List<string>(),
                                       StringComparer.OrdinalIgnoreCase);
         }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // The file could not be read; use an empty list for this run but leave the file alone.
+            _readFailed = true;
+            _ignored = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        }
         catch
         {
-            // A missing folder, unreadable file or bad JSON all end here with an empty list
-            // instead of an exception.
+            // Bad JSON ends here with an empty list instead of an exception.
             _ignored = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
     }
 
     private static void Save()
     {
+        if (_readFailed) return;
         try
         {
             // The folder may not exist yet on the first save.
