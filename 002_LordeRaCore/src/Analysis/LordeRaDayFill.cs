@@ -198,6 +198,7 @@ public static class LordeRaDayFill
             // date and then session number.
             var between = data.Sessions.Values
                 .Where(s => s.EventSyncId == eventId)
+                .Where(s => !claimed.Contains(s.SyncId))
                 .Where(s => low is null || SessionTime(s).CompareTo(SessionTime(low)) > 0)
                 .Where(s => high is null || SessionTime(s).CompareTo(SessionTime(high)) < 0)
                 .OrderBy(SessionTime)
