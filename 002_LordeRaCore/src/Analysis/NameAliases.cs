@@ -4,7 +4,8 @@
  * CanonicalName follows the links from a name for up to eight hops, and Same compares two names
  * after that walk. Rename adds or drops a link and first cuts any entry that would point back at
  * the name being renamed, so the book cannot form a loop. Every public call takes the same lock,
- * and the file is read only once until Forget clears the book.
+ * and the file is read only once until Forget clears the book, or on every call while it can't
+ * be read, and is written only once it has been read.
  */
 using System.IO;
 using System.Text.Json;
@@ -30,6 +31,8 @@ internal sealed class NameAliases
     /// Null until the first call loads it; after loading, keys always compare ignoring case.
     /// </summary>
     private Dictionary<string, string>? _aliases;
+    // True while the file could not be read, so the book in memory is not the whole book.
+    private bool _unread;
     // A chain that turned into a loop would otherwise never end; no real chain is this deep.
     private const int MostHops = 8;
 
@@ -122,8 +125,9 @@ internal sealed class NameAliases
 
     private void LoadIfNeeded()
     {
-        // Only the first call after construction or Forget reads the file.
-        if (_aliases != null) return;
+        // Only the first call after construction or Forget reads the file, or any call while it
+        // could not be read.
+        if (_aliases != null && !_unread) return;
         try
         {
             // A JSON null gives an empty book; the parsed dictionary is copied because the
@@ -134,17 +138,27 @@ internal sealed class NameAliases
                     ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
                     StringComparer.OrdinalIgnoreCase)
                 : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            _unread = false;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // An unreadable file gives an empty book for now; the file is read again on the next
+            // call and is not written over until it has been read.
+            _aliases ??= new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            _unread = true;
         }
         catch (Exception)
         {
-            // An unreadable or malformed file gives an empty book, and the next Rename writes that
-            // book over the file.
+            // A malformed file gives an empty book, and the next Rename writes that book over the
+            // file.
             _aliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            _unread = false;
         }
     }
 
     private void Save()
     {
+        if (_unread) return;
         try
         {
             // Creates the storage folder before the first write.
