@@ -337,15 +337,15 @@ public static class SessionReportBuilder
         {
             sb.AppendLine();
             sb.AppendLine("HIS BEST SEGMENT TIMES BEFORE THIS SESSION (best of each segment across those sessions,");
-            // The comparison date and every "was" figure come from the first entry of
-            // withSegments, in whatever order history was supplied.
-            sb.AppendLine($"with what he managed on {withSegments[0].SessionDate:d MMM} for comparison)");
+            // The comparison date and every "was" figure come from the last entry of
+            // withSegments, the most recent session since history is supplied oldest first.
+            sb.AppendLine($"with what he managed on {withSegments[^1].SessionDate:d MMM} for comparison)");
             // Segment numbers are the union across all those sessions, in ascending order. A
-            // segment that is missing from the first entry prints without a "was" figure.
+            // segment that is missing from the last entry prints without a "was" figure.
             foreach (int number in withSegments.SelectMany(h => h.Segments).Select(x => x.Number).Distinct().OrderBy(n => n))
             {
                 var across = withSegments.SelectMany(h => h.Segments).Where(x => x.Number == number).ToList();
-                var lastTime = withSegments[0].Segments.FirstOrDefault(x => x.Number == number);
+                var lastTime = withSegments[^1].Segments.FirstOrDefault(x => x.Number == number);
                 string lastTxt = lastTime is null ? "" : $" (was {lastTime.BestSeconds:F3}s)";
                 // The best is the minimum across every session. For example, S3 times of 31.204
                 // and 30.987 give "best 30.987s".
