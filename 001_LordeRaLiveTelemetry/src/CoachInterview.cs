@@ -91,7 +91,8 @@ public sealed class CoachInterview
             // Existing sheet entries are kept, and stated values overwrite the same setting
             // regardless of case; for example, a stored "Rear wing"=5 plus a stated "rear wing"=7
             // leaves the key "Rear wing" with the value 7.
-            var setup = new Dictionary<string, string>(note.Setup ?? [], StringComparer.OrdinalIgnoreCase);
+            var setup = (note.Setup ?? []).GroupBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.Last().Value, StringComparer.OrdinalIgnoreCase);
             foreach (var (value, _) in group)
             {
                 setup[value.Setting] = value.Value;

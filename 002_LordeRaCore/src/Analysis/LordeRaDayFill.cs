@@ -269,8 +269,8 @@ public static class LordeRaDayFill
         // The base is the run's existing setup taken whole, or the carried setup without
         // per-session keys only when no existing setup exists. Keys compare without case, so a log
         // key differing only in case replaces the racer's key.
-        var merged = new Dictionary<string, string>(
-            pit, StringComparer.OrdinalIgnoreCase);
+        var merged = pit.GroupBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.Last().Value, StringComparer.OrdinalIgnoreCase);
         // A log note with no setup leaves the racer's keys unchanged.
         foreach (var (key, value) in fromSystem.Setup ?? [])
             merged[key] = value;

@@ -70,7 +70,8 @@ public static class SessionSetup
         // No file to copy: the sheet is what was entered, next to what it replaced
         var entered = (note?.Setup ?? new Dictionary<string, string>())
             .Where(kv => !string.IsNullOrWhiteSpace(kv.Value))
-            .ToDictionary(kv => kv.Key.Trim(), kv => kv.Value.Trim(), StringComparer.OrdinalIgnoreCase);
+            .GroupBy(kv => kv.Key.Trim(), StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.Last().Value.Trim(), StringComparer.OrdinalIgnoreCase);
 
         var items = new List<SetupItem>();
         foreach (var (path, value) in entered)
