@@ -57,7 +57,7 @@ public static SetupFile? Parse(string? sessionYaml)
         if (string.IsNullOrEmpty(sessionYaml))
             return null;
         // The captured value runs to the end of its line, because . does not match a newline.
-        var path = Regex.Match(sessionYaml, @"DriverSetupName:\s*(.+)");
+        var path = Regex.Match(sessionYaml, @"DriverSetupName:[ \t]*(.+)");
         if (!path.Success)
             return null;
 
