@@ -61,10 +61,10 @@ public static class TeamSessionBuilder
         // One outline for the whole team - the quickest driver's fastest lap - fitted once, before anything
         // below uses a metre.
         var quickest = order[0];
-        // The outline lap is the minimum over this driver's laps at or above the minimum time, and
+        // The outline lap is the minimum over this driver's laps above the minimum time, and
         // later lines read its LapTimeSeconds.Value.
         var outlineLap = quickest.Session.Laps
-            .Where(l => l.LapTimeSeconds is>= KartAnalysisBuilder.MinLapSeconds)
+            .Where(l => l.LapTimeSeconds is > KartAnalysisBuilder.MinLapSeconds)
             .MinBy(l => l.LapTimeSeconds);
         var segments = TrackSegments.SegmentsFor(quickest.Session.Stats.TrackName, outlineLap);
         // A null length is allowed here: Pct then prints positions as percentages of the lap
