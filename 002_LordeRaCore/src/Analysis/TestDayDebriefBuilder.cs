@@ -42,7 +42,7 @@ public static class TestDayDebriefBuilder
         var segments = TrackSegments.SegmentsFor(lead.Stats.TrackName, track);
         // Used by the local Where function to turn lap fractions into metres; when it is null,
         // positions print as percentages instead.
-        double? lengthM = TrackGeometry.LapLengthMetres(track.Samples);
+        double? lengthM = track is null ? null : TrackGeometry.LapLengthMetres(track.Samples);
 
         if (allKarts)
         {
@@ -63,7 +63,7 @@ public static class TestDayDebriefBuilder
         sb.AppendLine($"TEST DAY DEBRIEF - {ordered.Count} sessions in the order they were driven");
         sb.AppendLine("  Car: " + (lead.Stats.CarName ?? "unknown") + "   Track: " + (lead.Stats.TrackName ?? "unknown")
             + (lead.Driver is { Length: > 0 } extra ? "   Driver: " + extra : ""));
-        sb.AppendLine("  Segments are cut from the best lap of the whole day (" + LapTimeFormatter.Format(track.LapTimeSeconds!.Value) + ") and are the same stretch of track in every session.");
+        sb.AppendLine("  Segments are cut from the best lap of the whole day (" + (track is null ? "no timed lap" : LapTimeFormatter.Format(track.LapTimeSeconds!.Value)) + ") and are the same stretch of track in every session.");
         sb.AppendLine();
 
         var flyingBySession = new List<List<LapTrace>>();
@@ -324,9 +324,10 @@ public static class TestDayDebriefBuilder
             .Select(s => (segment: s, session: Enumerable.Range(0, flyingBySession.Count)
                 .Select(i => { var m = flyingBySession[i].Select(l => CornerMetricsCalculator.Compute(l, s)).OfType<CornerLapMetrics>().Select(x => x.MinSpeedKmh).ToList(); return m.Count == 0 ? (double?)null : KartAnalysisBuilder.Median(m); }).ToList()))
             .Where(x => x.session.Any(v => v.HasValue))
-            .MaxBy(x => x.session.Where(v => v.HasValue).Average());
-        // MaxBy over no candidates yields the default tuple, whose null segment ends the section
-        // before anything is written.
+            .DefaultIfEmpty()
+            .MaxBy(x => x.session?.Where(v => v.HasValue).Average());
+        // With no candidates DefaultIfEmpty supplies the default tuple, whose null segment ends the
+        // section before anything is written.
         if (slowest.segment is null) return;
 
         // Per session, the value of an item named "Tyre set" (any case), or null, indexed like
