@@ -136,7 +136,7 @@ public static class TracksideNotes
         if (string.IsNullOrWhiteSpace(car) || !Directory.Exists(DefaultDirectory)) return new Dictionary<string, string>();
         // The same sanitising as Save is used, so this path equals the enumerated file of the
         // excluded session.
-        var excluding = PathFor(excludeSessionFile!);
+        string? excluding = excludeSessionFile is null ? null : PathFor(excludeSessionFile);
         foreach (var file in Directory.EnumerateFiles(DefaultDirectory, "*.notes.json"))
         {
             if (string.Equals(file, excluding, StringComparison.OrdinalIgnoreCase)) continue;
