@@ -107,7 +107,7 @@ namespace LordeRa.Core.Telemetry
                 // sees the right thing.
                 TelemetryDirectory = Folders.Count > 0
                     ? Folders[0]
-                    : TelemetryDirectory;
+                    : null;
 
                 Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
                 // FoldersOrDefault is a public readable property, so it is written too, but it has
