@@ -54,6 +54,16 @@ public sealed class CoachReportTests : IDisposable
     }
 
     [Fact]
+    public void NumberedLinesInCapitalsStayInTheirList()
+    {
+        var report = CoachReport.Parse("PRIORITIES\n1. S4 BRAKING TOO EARLY\nQUESTIONS FOR YOU\n1. IS S2 LOOSE ON ENTRY?\nSETUP IDEAS\nNone.");
+
+        Assert.Equal(4, report.Priorities.Single().Segment);
+        Assert.Equal(["IS S2 LOOSE ON ENTRY?"], report.Questions);
+        Assert.Equal(3, report.Sections.Count);
+    }
+
+    [Fact]
     public async Task InterviewAnswersYieldTheStatedSheetValues()
     {
         ClaudeReportService.AccessCodeProvider = () => "CODE-1";

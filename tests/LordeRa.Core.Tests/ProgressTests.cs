@@ -25,6 +25,19 @@ public class ProgressTests
     }
 
     [Fact]
+    public void ReportComparesWithTheMostRecentEarlierSession()
+    {
+        var first = Summary("r1.ibt", 1f, 1);
+        var latest = Summary("r2.ibt", 1.03f, 20);
+        var session = Fixtures.Session("r3.ibt");
+
+        var report = SessionReportBuilder.BuildSummary(session, session.Laps[0], session.Laps, history: [first, latest]);
+
+        Assert.Contains("with what he managed on 20 Jun for comparison)", report);
+        Assert.Contains($"S1: best {latest.Segments[0].BestSeconds:F3}s (was {latest.Segments[0].BestSeconds:F3}s)", report);
+    }
+
+    [Fact]
     public void DrillFromTheReportIsCountedOnEachLap()
     {
         var laps = new[] { Fixtures.Lap(1), Fixtures.Lap(2, 1.1f) };
@@ -46,11 +59,15 @@ public class ProgressTests
         var kind = VehicleBook.KindFor("Profile Car", LordeRa.Core.Telemetry.SessionSource.IRacing);
         DriverProfile.Append("Brakes late and hard.", kind);
         DriverProfile.Append("Prefers a loose rear.", kind);
+        DriverProfile.Append("prefers a loose rear.", kind);
+        DriverProfile.Append("late", kind);
 
-        var profile = DriverProfile.Load(kind);
+        var profile = DriverProfile.Load(kind)!.Split(Environment.NewLine);
 
-        Assert.Contains("Brakes late and hard.", profile);
-        Assert.Contains("Prefers a loose rear.", profile);
+        Assert.Equal(3, profile.Length);
+        Assert.Contains("Brakes late and hard.", profile[0]);
+        Assert.Contains("Prefers a loose rear.", profile[1]);
+        Assert.EndsWith("] late", profile[2]);
     }
 
     [Fact]

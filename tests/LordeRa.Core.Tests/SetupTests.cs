@@ -19,6 +19,8 @@ public class SetupTests
         Assert.Equal([new SetupChange("Chassis / Front / BrakeBias", "54.0%", "53.5%"), new SetupChange("Chassis / Rear / Spring", null!, "120 N/mm")],
             CarSetupValues.Diff(before, after));
         Assert.Empty(CarSetupValues.Parse("  "));
+        Assert.Equal(new SetupFile("race.sto", true), SetupFile.Parse("DriverSetupName: race.sto\nDriverSetupIsModified: 1\n"));
+        Assert.Null(SetupFile.Parse("DriverSetupName: \nDriverSetupIsModified: 1\n"));
     }
 
     [Fact]
@@ -68,5 +70,7 @@ public class SetupTests
         Assert.Equal(["Cold pressure FL: 0.62 -> 0.60", "Rear sprocket: 80 -> 82"],
             SessionSetup.Describe(sheet, "the last run", includeSheet: false).Skip(1).Select(l => l.Trim()));
         Assert.Contains(sheet.Items, i => i is { Name: "Carb needle", Value: "clip 3", Source: SetupSource.CarriedForward });
+        var twice = new TracksideNote("", "", DateTime.UtcNow, Setup: new() { ["Rear sprocket"] = "80", ["rear sprocket "] = "82" });
+        Assert.Equal("82", SessionSetup.For(kart, twice, null).Items.Single().Value);
     }
 }

@@ -48,6 +48,18 @@ public class StorageTests
     }
 
     [Fact]
+    public void RemovedTelemetryFolderStaysRemoved()
+    {
+        var settings = new AppSettings { Folders = [Fixtures.TempFolder()] };
+        settings.Save();
+        Assert.Equal(settings.Folders, AppSettings.Load().Folders);
+
+        settings.Folders.Clear();
+        settings.Save();
+        Assert.Empty(AppSettings.Load().Folders);
+    }
+
+    [Fact]
     public void IgnoredSessionsToggle()
     {
         IgnoredSessions.Set("ignored.ibt", true);
