@@ -90,7 +90,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _currentLapTimer;
 
     // Reference-lap state. The reference is a COPIED trace, independent of the rolling
-    // window, so it survives laps rolling out of the buffer (plan section 5).
+    // window, so it survives laps rolling out of the buffer.
     private ReferenceMode _referenceMode = ReferenceMode.SessionBest;
 
     /// <summary>
