@@ -396,7 +396,7 @@ namespace LordeRa.LiveTelemetry
                 var session = _loadedSession;
                 // Null when nothing is open; otherwise the arena VehicleBook assigns to the
                 // session's car and source.
-                return session == null ? (Arena?)null : VehicleBook.KindFor(session.Stats.CarName, session.Source).Arena;
+                return session == null ? null : VehicleBook.KindFor(session.Stats.CarName, session.Source).Arena;
             }
         }
 

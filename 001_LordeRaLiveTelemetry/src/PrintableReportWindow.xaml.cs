@@ -61,7 +61,7 @@ public partial class PrintableReportWindow : Window
     private List<string> RenderPageImages(string directory)
     {
         // Laid out on an A4 page at 96 dpi.
-        IDocumentPaginatorSource paginator = (IDocumentPaginatorSource)ReportPrinting.ForPaper(_buildDocument, 794, 1123);
+        IDocumentPaginatorSource paginator = ReportPrinting.ForPaper(_buildDocument, 794, 1123);
         DocumentPaginator page = paginator.DocumentPaginator;
         // The size is set before the pages are counted, since the page count depends on it.
         page.PageSize = new System.Windows.Size(794, 1123);

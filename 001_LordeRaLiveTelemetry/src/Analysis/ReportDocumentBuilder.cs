@@ -143,7 +143,7 @@ public static class ReportDocumentBuilder
                 var m = Regex.Match(line, @"^\d+\.\s+(.*)$");
                 doc.Blocks.Add(ratings != null && m.Success && ratings.TryGetValue(m.Groups[1].Value, out var ranked)
                     ? PriorityCard(ranked, showSegment)
-                    : (Block)LineBlock(line, first: false));
+                    : LineBlock(line, first: false));
             }
 
             // Reports without a STYLE section get the measured bars after

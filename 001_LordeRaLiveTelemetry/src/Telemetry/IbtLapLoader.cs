@@ -174,7 +174,7 @@ public static partial class IbtLapLoader
             BestLapSeconds: usableLaps.Count > 0
                 ? usableLaps.Min(l => l.LapTimeSeconds)
                 : null,
-            AvgFuelPerLapL: fuelPerLap.Count > 0 ? (float?)fuelPerLap.Average() : null,
+            AvgFuelPerLapL: fuelPerLap.Count > 0 ? fuelPerLap.Average() : null,
             BrakeBiasPct: lastBrakeBias);
 
         return new LoadedSession(

@@ -173,7 +173,7 @@ public static class Drills
 
             var value = drill.Metric switch
             {
-                DrillMetric.MinSpeed      => (float?)metrics.MinSpeedKmh,
+                DrillMetric.MinSpeed      => metrics.MinSpeedKmh,
                 DrillMetric.SegmentTime   => metrics.SegmentSeconds,
                 DrillMetric.BrakePoint    => metrics.BrakingPointPct,
                 DrillMetric.ThrottlePoint => metrics.ThrottleCommitPct,

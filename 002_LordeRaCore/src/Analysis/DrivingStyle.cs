@@ -416,7 +416,7 @@ public static class DrivingStyle
                 $"{Median(laps2, x => x.CoastSeconds),6:0.00}" + " " +
                 $"{Format(Median(laps2, x => x.PickupSeconds), "+0.00;-0.00"),7}" + " " +
                 $"{Format(Median(laps2, x => x.RampSeconds ?? double.NaN), "0.00"),5}" + " " +
-                $"{Median(laps2, x => (double)x.Corrections),6:0.#}" + " " +
+                $"{Median(laps2, x => x.Corrections),6:0.#}" + " " +
                 $"{Median(laps2, x => x.CountersteerSeconds),6:0.00}" + " " +
                 $"{Median(laps2, x => x.WaitingSeconds),5:0.00}" + " " +
                 $"{Median(laps2, x => x.MinSpeedKmh),6:0.0}km/h");
@@ -506,7 +506,7 @@ public static class DrivingStyle
             Note("coast", x => x.CoastSeconds, 0.08, "+0.00;-0.00", "s");
             Note("pickup", x => x.PickupSeconds, 0.08, "+0.00;-0.00", "s");
             Note("ramp", x => x.RampSeconds ?? double.NaN, 0.1, "+0.00;-0.00", "s");
-            Note("fixes", x => (double)x.Corrections, 0.5, "+0.0;-0.0", "");
+            Note("fixes", x => x.Corrections, 0.5, "+0.0;-0.0", "");
             Note("wait", x => x.WaitingSeconds, 0.08, "+0.00;-0.00", "s");
 
             if (corner_found.Count == 0) continue;
