@@ -31,6 +31,11 @@ public class TeamAndDayTests
         Assert.Contains("braking later into T1", brief);
         Assert.Contains("more apex speed", brief);
         Assert.Empty(TeamDayBuilder.Build([]));
+
+        // A day whose laps were none of them completed still gives its brief.
+        var untimed = Fixtures.Session("cold.ibt", driver: "Ana");
+        foreach (var lap in untimed.Laps) lap.IsComplete = false;
+        Assert.Contains("(no timed lap)", TeamDayBuilder.Build([new TeamDayDriver("Ana", [untimed], null)]));
     }
 
     [Fact]

@@ -63,7 +63,7 @@ public static class TeamDayBuilder
         var started = all.Where(s => s.StartedAt != null).MinBy(s => s.StartedAt);
         sb.AppendLine($"TEAM DAY - {drivers.Count} drivers, {all.Count} sessions");
         sb.AppendLine($"  Track: {all[0].Stats.TrackName ?? "unknown"}   Day: {started?.StartedAt?.ToString("ddd d MMM") ?? "unknown"}");
-        sb.AppendLine($"  Segments are cut from the fastest lap of the day ({LapTimeFormatter.Format(referenceLap.LapTimeSeconds!.Value)}).");
+        sb.AppendLine($"  Segments are cut from the fastest lap of the day ({(referenceLap?.LapTimeSeconds is { } fastest ? LapTimeFormatter.Format(fastest) : "no timed lap")}).");
         sb.AppendLine();
 
         // The day's sessions may be more than one run; drivers who shared a run are driving
