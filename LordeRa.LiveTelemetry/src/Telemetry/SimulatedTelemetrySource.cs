@@ -71,6 +71,9 @@ public sealed class SimulatedTelemetrySource : ITelemetrySource
             return;
         }
 
+        // A worker left by Stop is waited for, so it cannot see the flag set again and run on
+        // beside the new one.
+        _thread?.Join();
         _running = true;
         _thread = new Thread(Run)
         {
